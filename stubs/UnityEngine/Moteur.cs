@@ -92,7 +92,7 @@ namespace UnityEngine
             objets.Where(o => !o.detruit && o.transform.parent == null && o.sceneRacine == s);
 
         /// <summary>Un objet hors de toute scène : un prefab, copié ensuite par Instantiate.</summary>
-        public static GameObject Prefab(string nom) => new GameObject(nom, null);
+        public static GameObject Prefab(string nom) => new GameObject(nom, (Scene2)null);
 
         internal static void Enregistrer(GameObject go) => objets.Add(go);
 
