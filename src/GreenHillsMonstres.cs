@@ -128,10 +128,10 @@ namespace GreenHills
         /// A configured size is clamped to at least 0.2; with no config the base size is 3, so
         /// echelle falls between 3 and 5.4.
         /// </summary>
-        private static float Taille => GreenHillsPlugin.TailleSourires == null ? 3f : Mathf.Max(0.2f, GreenHillsPlugin.TailleSourires.Value);
+        private static float Taille => Mathf.Max(0.2f, GreenHillsReglages.TailleSourires);
 
         // nombre maximal de Sourire vivants à la fois
-        private static int Maximum => GreenHillsPlugin.NombreMaxMonstres == null ? 5 : Mathf.Max(0, GreenHillsPlugin.NombreMaxMonstres.Value);
+        private static int Maximum => Mathf.Max(0, GreenHillsReglages.MaxSourires);
 
         // sons synthétisés une seule fois, partagés par tous les Sourire
         private void Start()
@@ -186,7 +186,7 @@ namespace GreenHills
             chanceux.Clear();
 
             // seuls ceux entrés depuis plus longtemps que le délai ont leur Sourire
-            float delai = GreenHillsPlugin.DelaiEntreeNuit == null ? 15f : Mathf.Max(0f, GreenHillsPlugin.DelaiEntreeNuit.Value);
+            float delai = Mathf.Max(0f, GreenHillsReglages.DelaiEntreeNuit);
             List<PlayerControllerB> joueurs = JoueursDansGreenHills()
                 .Where(p => !entrees.TryGetValue(p.playerClientId, out float t) || Time.time - t >= delai).ToList();
 
@@ -220,7 +220,7 @@ namespace GreenHills
                 if (vivants >= Maximum) return;
                 if (chanceux.Contains(p.playerClientId)) continue;
                 if (sourires.Any(s => s.cible == p && s.disparition < 0f)) continue;
-                float delai = GreenHillsPlugin.DelaiEntreeNuit == null ? 15f : Mathf.Max(0f, GreenHillsPlugin.DelaiEntreeNuit.Value);
+                float delai = Mathf.Max(0f, GreenHillsReglages.DelaiEntreeNuit);
                 if (entrees.TryGetValue(p.playerClientId, out float entree) && Time.time - entree < delai) continue;
                 // The client id is used as the circle index here, so late arrivals may spawn at
                 // the same spot as someone spawned at night start.
@@ -374,13 +374,13 @@ namespace GreenHills
             Animer();
         }
 
-        private static bool Actif => GreenHillsPlugin.MonstresActifs == null || GreenHillsPlugin.MonstresActifs.Value;
+        private static bool Actif => GreenHillsReglages.SouriresActifs;
 
         private void Animer()
         {
             Camera cam = StartOfRound.Instance != null ? StartOfRound.Instance.activeCamera : Camera.main;
-            float depart = GreenHillsPlugin.VitesseDepart == null ? 12f : GreenHillsPlugin.VitesseDepart.Value;
-            float acceleration = GreenHillsPlugin.Acceleration == null ? 3.2f : GreenHillsPlugin.Acceleration.Value;
+            float depart = GreenHillsReglages.VitesseDepart;
+            float acceleration = GreenHillsReglages.Acceleration;
             // chaque client calcule les coups depuis ses propres données
             PlayerControllerB local = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
             // Walks backwards because entries are removed inside the loop.
@@ -403,8 +403,8 @@ namespace GreenHills
 
                     // vitesse qui croît avec l'âge, plus vite encore après le début du sprint
                     float age = Time.time - s.ne;
-                    float debutSprint = GreenHillsPlugin.DebutSprint == null ? 12f : GreenHillsPlugin.DebutSprint.Value;
-                    float finale = GreenHillsPlugin.AccelerationFinale == null ? 8f : GreenHillsPlugin.AccelerationFinale.Value;
+                    float debutSprint = GreenHillsReglages.DebutSprint;
+                    float finale = GreenHillsReglages.AccelerationFinale;
                     // Speed = start + a·age, plus (final − a)·(age − sprint) once age passes the
                     // sprint start. With defaults at age 20 s: 12 + 3.2·20 + 4.8·8 = 114.4, capped
                     // at 440 in Voler.

@@ -94,6 +94,21 @@ namespace UnityEngine
         /// <summary>Un objet hors de toute scène : un prefab, copié ensuite par Instantiate.</summary>
         public static GameObject Prefab(string nom) => new GameObject(nom, (Scene2)null);
 
+        /// <summary>
+        /// Comme un nouveau chargement du jeu : tous les objets des scènes sont détruits (OnDestroy
+        /// compris), les scènes déchargées, et une scène vide devient active.
+        /// </summary>
+        public static void Vider()
+        {
+            foreach (GameObject go in objets.ToList())
+                if (!go.detruit && go.transform.parent == null && go.sceneRacine != null) Detruire(go);
+            foreach (Scene2 s in scenes) s.chargee = false;
+            coroutines.Clear();
+            aDetruire.Clear();
+            Exceptions.Clear();
+            SceneActive = CreerScene("SampleScene");
+        }
+
         internal static void Enregistrer(GameObject go) => objets.Add(go);
 
         internal static T Premier<T>(List<Component> liste)

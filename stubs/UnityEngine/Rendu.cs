@@ -180,7 +180,11 @@ namespace UnityEngine
 
         public void RecalculateBounds()
         {
-            if (sommets.Length == 0) { bounds = new Bounds(Vector3.zero, Vector3.zero); return; }
+            if (sommets.Length == 0)
+            {
+                bounds = new Bounds(Vector3.zero, Vector3.zero);
+                return;
+            }
             Bounds b = new Bounds(sommets[0], Vector3.zero);
             for (int i = 1; i < sommets.Length; i++) b.Encapsulate(sommets[i]);
             bounds = b;
