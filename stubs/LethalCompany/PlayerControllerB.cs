@@ -45,6 +45,16 @@ namespace GameNetcodeStuff
         public CauseOfDeath causeOfDeath;
 
         // Mort du joueur : un joueur déjà mort est ignoré, sinon il est marqué mort avec sa cause.
+        // Le jeu tue, sans corps, un joueur tombé sous la carte (y < -600) : c'est la mort que
+        // GreenHillsSecurite annule dans Green Hills.
+        private void Update()
+        {
+            if (IsOwner && isPlayerControlled && !isPlayerDead && transform.position.y < -600f)
+            {
+                KillPlayer(Vector3.zero, false, CauseOfDeath.Gravity);
+            }
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown,
             int deathAnimation = 0, Vector3 positionOffset = default, bool setOverrideDropItems = false)
