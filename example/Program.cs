@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using GameNetcodeStuff;
+using HarmonyLib;
+using LethalLevelLoader;
 using Unity.Netcode;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -21,12 +23,23 @@ namespace GreenHills.Exemple
         {
             var plugin = Niveau.ChargerPlugin(Path.GetFullPath("BepInEx"));
             Dire("config : " + plugin.Config.ConfigFilePath + " ; musiques : " + Path.Combine(GreenHillsPlugin.Dossier, "Musique"));
+            // LethalLevelLoader lit la configuration du donjon « Green Hills ».
+            var donjon = new ExtendedDungeonFlow { DungeonName = "Green Hills", LevelMatchingProperties = new LevelMatchingProperties() };
+            new ExtendedDungeonConfig().BindConfigs(donjon);
+            Dire("tags de Green Hills pour LethalLevelLoader : " + string.Join(", ", donjon.LevelMatchingProperties.levelTags.Select(t => t.Name + ":" + t.Rarity)));
             Partie p = Niveau.Construire(plugin);
+
+            // Un client dans le même processus : sa partie commence (StartOfRound.Start), il écoute l'hôte.
+            var client = new GameObject("NetworkManager_Client").AddComponent<NetworkManager>();
+            client.StartClient();
+            AccessTools.Method(typeof(StartOfRound), "Start").Invoke(p.Tour, null);
+            p.Reseau.SetSingleton();
 
             Dire("génération du niveau de la lune « " + p.Lune.sceneName + " » (graine " + p.Tour.randomMapSeed + ").");
             Niveau.Generer(p);
 
-            // Les joueurs entrent par l'entrée principale.
+            // Les joueurs entrent par l'entrée principale ; mort, le joueur suivra Second.
+            p.Joueur.spectatedPlayerScript = p.Second;
             p.EntreePrincipale.TeleportPlayer();
             p.EntreePrincipale.TeleportPlayerClientRpc(1);
             p.EntreePrincipale.TeleportPlayerClientRpc(2);
@@ -55,6 +68,17 @@ namespace GreenHills.Exemple
             p.Troisieme.transform.position = new Vector3(0f, -2500f, 0f);
             Niveau.Avancer(0.1f);
             Dire("Troisieme tombé à y = -2500 : " + (p.Troisieme.isPlayerDead ? "mort (" + p.Troisieme.causeOfDeath + ")" : "vivant") + ".");
+
+            VehicleController cruiser = Object.FindObjectOfType<VehicleController>();
+            if (cruiser != null)
+            {
+                Texture avantPeinture = p.PrefabCruiser.GetComponentInChildren<Renderer>(true).sharedMaterials[0].GetTexture("_BaseColorMap");
+                Material peint = cruiser.GetComponentInChildren<Renderer>().sharedMaterials[0];
+                int rouges = Pixels(avantPeinture).Count(c => c.r > 150 && c.g < 60);
+                int blancs = Pixels(peint.GetTexture("_BaseColorMap")).Count(c => c.r == 236 && c.g == 236 && c.b == 232);
+                Dire($"Cruiser à ({cruiser.transform.position.x:0}, {cruiser.transform.position.y:0}, {cruiser.transform.position.z:0}), "
+                    + $"matériau « {peint.name} » : {rouges} pixels rouges sur 1024 avant, {blancs} pixels (236, 236, 232) après.");
+            }
 
             // Un monstre du jeu marche jusqu'à une porte de maison.
             Transform visitee = p.Maisons[2];
@@ -87,8 +111,6 @@ namespace GreenHills.Exemple
                 });
                 Dire("Joueur : " + (p.Joueur.isPlayerDead ? "tué (" + p.Joueur.causeOfDeath + ")" : "vivant") + " ; Second : "
                     + (p.Second.isPlayerDead ? "tué" : "vivant") + $", coups contre sa porte : {(coups ? "oui" : "non")}, battant secoué de {ecartMax:0.000} m.");
-                // Mort, le joueur suit Second.
-                if (p.Joueur.isPlayerDead) p.Joueur.spectatedPlayerScript = p.Second;
             }
 
             // Second va chercher l'apparatus dans la maison dorée.
@@ -152,14 +174,30 @@ namespace GreenHills.Exemple
                 + string.Concat(sortis.Select(m => $", {m.name} à {(m.position - p.Second.transform.position).magnitude:0} m de Second")) + ".");
         }
 
+        // Les pixels d'une texture, lue comme Peinture la lit (copie vers une cible de 32 × 32).
+        private static Color32[] Pixels(Texture t)
+        {
+            RenderTexture cible = RenderTexture.GetTemporary(32, 32, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
+            Graphics.Blit(t, cible);
+            RenderTexture.active = cible;
+            var copie = new Texture2D(32, 32, TextureFormat.RGBA32, false);
+            copie.ReadPixels(new Rect(0, 0, 32, 32), 0, 0);
+            RenderTexture.active = null;
+            return copie.GetPixels32();
+        }
+
         private static void Etat(Partie p, string moment)
         {
+            AudioSource hp = p.Extras.hautParleurs.GetComponentsInChildren<AudioSource>(true).First();
+            AudioSource fond = p.Extras.GetComponentsInChildren<AudioSource>(true).FirstOrDefault(s => s.name == "GreenHills_FondSonore");
             var a = p.Ambiance;
             var volume = GameObject.FindObjectsOfType<UnityEngine.Rendering.Volume>().Select(v => v.name).ToList();
             Dire($"{moment} : dedans={a.JoueurDedans}, nuit={a.EstNuit}, sombre={a.Sombre:0.00}, soleil {(a.soleil.enabled ? a.soleil.intensity.ToString("0.00") : "éteint")}, "
                 + $"volumes [{string.Join(", ", volume)}], météo {(p.Horloge.effects.Any(e => e.effectEnabled) ? "active" : "coupée")}, "
                 + $"horloge du HUD {p.Hud.Clock.canvasGroup.alpha:0}, soleil de la lune {(p.SoleilDeLaLune.enabled ? "visible" : "caché")}, "
-                + $"vent de la lune {(p.VentDeLaLune.mute ? "muet" : "audible")}.");
+                + $"vent de la lune {(p.VentDeLaLune.mute ? "muet" : "audible")}, haut-parleurs "
+                + (hp.isPlaying ? $"« {hp.clip.name} » (hauteur {hp.pitch:0.00}, volume {hp.volume:0.00})" : "muets")
+                + (fond != null && fond.isPlaying ? $", fond sonore à {fond.volume:0.00}" : "") + ".");
         }
     }
 }
