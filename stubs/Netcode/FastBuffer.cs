@@ -1,20 +1,9 @@
 // Stand-in de Unity.Netcode (Netcode for GameObjects) : FastBufferWriter et FastBufferReader, les
-// tampons d'octets des messages, et de Unity.Collections : l'énumération Allocator.
+// tampons d'octets des messages.
 // Les deux sont des structures copiées par valeur : leurs octets et leur position vivent dans un
 // objet partagé par toutes les copies, comme la mémoire native des vrais tampons.
 using System;
 using Unity.Collections;
-
-namespace Unity.Collections
-{
-    public enum Allocator
-    {
-        None = 0,
-        Temp = 2,
-        TempJob = 3,
-        Persistent = 4
-    }
-}
 
 namespace Unity.Netcode
 {

@@ -1,7 +1,8 @@
 // Stand-in de types divers de Unity : Animator, ParticleSystem, Terrain, CanvasGroup et l'attribut
 // Header (UnityEngine) ; la navigation (UnityEngine.AI) comme sur un sol plat et ouvert, où tout
 // point est sur le NavMesh et tout chemin va tout droit ; les surfaces et modificateurs de
-// navigation (Unity.AI.Navigation), qui gardent leurs réglages sans rien calculer.
+// navigation (Unity.AI.Navigation), qui gardent leurs réglages sans rien calculer ; l'allocateur
+// de Unity.Collections.
 using System;
 using System.Collections.Generic;
 
@@ -132,5 +133,17 @@ namespace Unity.AI.Navigation
     public class NavMeshModifier : UnityEngine.MonoBehaviour
     {
         public bool ignoreFromBuild { get; set; }
+    }
+}
+
+// Unity.Collections : l'allocateur des tampons natifs (ici une simple étiquette).
+namespace Unity.Collections
+{
+    public enum Allocator
+    {
+        None = 0,
+        Temp = 2,
+        TempJob = 3,
+        Persistent = 4
     }
 }
