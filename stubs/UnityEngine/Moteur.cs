@@ -404,7 +404,7 @@ namespace UnityEngine
             if (type.IsValueType || type == typeof(string) || v == null) return true;
             if (typeof(Object).IsAssignableFrom(type) || type.IsArray) return true;
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return true;
-            return type.IsSerializable && !typeof(Delegate).IsAssignableFrom(type) && !typeof(IEnumerable).IsAssignableFrom(type);
+            return Attribute.IsDefined(type, typeof(SerializableAttribute)) && !typeof(Delegate).IsAssignableFrom(type) && !typeof(IEnumerable).IsAssignableFrom(type);
         }
 
         private static object Remplacer(object v, Dictionary<Object, Object> table)
