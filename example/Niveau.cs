@@ -323,6 +323,8 @@ namespace GreenHills.Exemple
             var particules = Enfant("StaticElectricity", orage.transform, Vector3.zero);
             orage.staticElectricityParticle = particules.AddComponent<ParticleSystem>();
             p.Gresillement = particules.AddComponent<AudioSource>();
+            p.Gresillement.clip = AudioClip.Create("StaticElectricity", 22050, 1, 44100, false);
+            p.Gresillement.loop = true;
 
             var props = new GameObject("mapPropsContainer");
             Visuel(Enfant("Caisse", props.transform, new Vector3(10f, 0f, 10f)), Boite(Vector3.one), Materiau("M_Caisse"));

@@ -53,6 +53,10 @@ namespace GreenHills.Exemple
 
             Niveau.JusquA(p, 7f);
             Niveau.RemplirTiroir(p);
+            // L'orage charge l'objet posé dans le tiroir : il crépite.
+            AccessTools.Field(typeof(StormyWeather), "setStaticGrabbableObject").SetValue(Object.FindObjectOfType<StormyWeather>(), p.DansLeTiroir);
+            p.DansLeTiroir.isInFactory = true;
+            p.Gresillement.Play();
             Niveau.Avancer(0.2f);
             Vector3 avant = p.DansLeTiroir.transform.position, avantTenu = p.TenuDansLeTiroir.transform.position;
             for (int i = 0; i < 20; i++)
@@ -61,7 +65,8 @@ namespace GreenHills.Exemple
                 Moteur.Image(Niveau.Pas);
             }
             Dire($"tiroir ouvert de 0.40 m : l'objet posé a bougé de {(p.DansLeTiroir.transform.position - avant).magnitude:0.00} m, "
-                + $"l'objet tenu de {(p.TenuDansLeTiroir.transform.position - avantTenu).magnitude:0.00} m.");
+                + $"l'objet tenu de {(p.TenuDansLeTiroir.transform.position - avantTenu).magnitude:0.00} m ; "
+                + $"l'objet chargé par l'orage est à l'intérieur, son grésillement est {(p.Gresillement.isPlaying ? "audible" : "coupé")}.");
 
             // Le troisième tombe dans un trou, bien plus bas que Green Hills.
             Niveau.JusquA(p, 8f);

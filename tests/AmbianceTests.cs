@@ -404,8 +404,8 @@ namespace GreenHills.Tests
             Assert.Equal(lignes, Banc.Journal.Count(l => l.Contains("utilisée")));
             Assert.Equal(places[sortieA], sortieA.localPosition);
 
-            // Passé 3 s, elle compte de nouveau.
-            Niveau.Avancer(3f);
+            // Passé 3 s, elle compte de nouveau (un peu plus : les pas de temps s'additionnent en flottants).
+            Niveau.Avancer(3.1f);
             p.Second.transform.position = porte + new Vector3(0f, 0f, 1f);
             p.SortieInterieure.TeleportPlayerClientRpc(1);
             Assert.Contains("[Sorties] Sortie_A utilisée", Banc.Ligne("utilisée"));
