@@ -524,6 +524,18 @@ namespace GreenHills.Exemple
             }
         }
 
+        // Les pixels d'une texture, lue comme Peinture la lit (copie vers une cible de 32 × 32).
+        public static Color32[] Pixels(Texture t)
+        {
+            RenderTexture cible = RenderTexture.GetTemporary(32, 32, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
+            Graphics.Blit(t, cible);
+            RenderTexture.active = cible;
+            var copie = new Texture2D(32, 32, TextureFormat.RGBA32, false);
+            copie.ReadPixels(new Rect(0, 0, 32, 32), 0, 0);
+            RenderTexture.active = null;
+            return copie.GetPixels32();
+        }
+
         // ------------------------------------------------------------------ objets vides
 
         public static GameObject Enfant(string nom, Transform parent, Vector3 local, int calque = 0)

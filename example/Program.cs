@@ -79,8 +79,8 @@ namespace GreenHills.Exemple
             {
                 Texture avantPeinture = p.PrefabCruiser.GetComponentInChildren<Renderer>(true).sharedMaterials[0].GetTexture("_BaseColorMap");
                 Material peint = cruiser.GetComponentInChildren<Renderer>().sharedMaterials[0];
-                int rouges = Pixels(avantPeinture).Count(c => c.r > 150 && c.g < 60);
-                int blancs = Pixels(peint.GetTexture("_BaseColorMap")).Count(c => c.r == 236 && c.g == 236 && c.b == 232);
+                int rouges = Niveau.Pixels(avantPeinture).Count(c => c.r > 150 && c.g < 60);
+                int blancs = Niveau.Pixels(peint.GetTexture("_BaseColorMap")).Count(c => c.r == 236 && c.g == 236 && c.b == 232);
                 Dire($"Cruiser à ({cruiser.transform.position.x:0}, {cruiser.transform.position.y:0}, {cruiser.transform.position.z:0}), "
                     + $"matériau « {peint.name} » : {rouges} pixels rouges sur 1024 avant, {blancs} pixels (236, 236, 232) après.");
             }
@@ -177,18 +177,6 @@ namespace GreenHills.Exemple
             var sortis = MannequinsSortis(p).ToList();
             Dire($"{moment} : {sortis.Count} mannequin(s) dehors"
                 + string.Concat(sortis.Select(m => $", {m.name} à {(m.position - p.Second.transform.position).magnitude:0} m de Second")) + ".");
-        }
-
-        // Les pixels d'une texture, lue comme Peinture la lit (copie vers une cible de 32 × 32).
-        private static Color32[] Pixels(Texture t)
-        {
-            RenderTexture cible = RenderTexture.GetTemporary(32, 32, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
-            Graphics.Blit(t, cible);
-            RenderTexture.active = cible;
-            var copie = new Texture2D(32, 32, TextureFormat.RGBA32, false);
-            copie.ReadPixels(new Rect(0, 0, 32, 32), 0, 0);
-            RenderTexture.active = null;
-            return copie.GetPixels32();
         }
 
         private static void Etat(Partie p, string moment)

@@ -20,18 +20,6 @@ namespace GreenHills.Tests
             Assert.True(Banc.Dit(morceau), "jamais dit : " + morceau);
         }
 
-        /// <summary>Les pixels d'une texture, relus par la carte graphique en 32 × 32.</summary>
-        private static Color32[] Relire(Texture texture)
-        {
-            RenderTexture rt = RenderTexture.GetTemporary(32, 32, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
-            Graphics.Blit(texture, rt);
-            RenderTexture.active = rt;
-            var t = new Texture2D(32, 32, TextureFormat.RGBA32, false);
-            t.ReadPixels(new Rect(0, 0, 32, 32), 0, 0);
-            RenderTexture.active = null;
-            return t.GetPixels32();
-        }
-
         private static void Egal(Color32 attendu, Color32 lu) =>
             Assert.Equal((attendu.r, attendu.g, attendu.b, attendu.a), (lu.r, lu.g, lu.b, lu.a));
 
@@ -64,7 +52,7 @@ namespace GreenHills.Tests
             Material[] mats = vc.GetComponentInChildren<MeshRenderer>().sharedMaterials;
             Assert.Equal("TruckTexture (GreenHills blanc)", mats[0].name);
             Assert.Equal("M_Pneus", mats[1].name);
-            Color32[] px = Relire(mats[0].GetTexture("_BaseColorMap"));
+            Color32[] px = Niveau.Pixels(mats[0].GetTexture("_BaseColorMap"));
             Egal(Blanc, px[12 * 32 + 16]);
             Egal(Blanc, px[8 * 32 + 0]);
             Egal(Blanc, px[19 * 32 + 31]);
