@@ -39,6 +39,7 @@ namespace GreenHills.Tests
         public static Partie Lancer(Action<string> avant = null, int graine = 4242)
         {
             Moteur.Vider();
+            UnityEngine.Random.InitState(0);
             new Harmony("ak.greenhills").UnpatchAll("ak.greenhills");
             foreach (string nom in new[] { "musiques", "fonds", "integres" })
                 ((IEnumerable)Champ(typeof(GreenHillsExtras), nom).GetValue(null)).GetType().GetMethod("Clear")
