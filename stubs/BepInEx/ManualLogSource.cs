@@ -59,16 +59,6 @@ namespace BepInEx.Logging
             Ecrire(LogLevel.Error, data);
         }
 
-        public void LogMessage(object data)
-        {
-            Ecrire(LogLevel.Message, data);
-        }
-
-        public void LogDebug(object data)
-        {
-            Ecrire(LogLevel.Debug, data);
-        }
-
         // Une ligne sur la console, puis l'événement pour qui lit le journal.
         private void Ecrire(LogLevel niveau, object data)
         {

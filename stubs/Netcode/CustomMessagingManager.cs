@@ -33,11 +33,6 @@ namespace Unity.Netcode
             recepteurs[name] = callback;
         }
 
-        public void UnregisterNamedMessageHandler(string name)
-        {
-            recepteurs.Remove(name);
-        }
-
         // Livre les octets écrits à chaque autre pair démarré qui écoute ce nom ; pendant que son
         // récepteur s'exécute, le Singleton est le gestionnaire de ce pair, puis il est rétabli.
         public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)

@@ -80,16 +80,6 @@ namespace Unity.Netcode
             return true;
         }
 
-        // Côté hôte : arrête ce pair ; il ne reçoit plus de messages.
-        public void Shutdown()
-        {
-            pairsDemarres.Remove(this);
-            IsServer = false;
-            IsClient = false;
-            IsHost = false;
-            IsListening = false;
-        }
-
         // Côté hôte : enregistre un prefab réseau (lu ensuite par NetworkConfig.Prefabs.Prefabs).
         public void AddNetworkPrefab(GameObject prefab)
         {

@@ -51,11 +51,6 @@ namespace Unity.Netcode
             }
         }
 
-        public void ChangeOwnership(ulong newOwnerClientId)
-        {
-            OwnerClientId = newOwnerClientId;
-        }
-
         // Un objet apparu qui est détruit quitte aussi la liste.
         private void OnDestroy()
         {

@@ -125,7 +125,5 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) => Moteur.Lancer(this, routine);
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.fini = true; }
-        public void StopAllCoroutines() => Moteur.Arreter(this);
     }
 }

@@ -254,11 +254,6 @@ namespace UnityEngine
             return co;
         }
 
-        internal static void Arreter(MonoBehaviour proprio)
-        {
-            foreach (Coroutine co in coroutines) if (co.proprio == (object)proprio) co.fini = true;
-        }
-
         private static void Avancer(Coroutine co)
         {
             co.attente = null;
@@ -444,7 +439,6 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        public static Scene GetActiveScene() => new Scene(Moteur.SceneActive.poignee);
         public static Scene GetSceneByName(string name)
         {
             var s = Moteur.SceneNommee(name);
@@ -457,11 +451,6 @@ namespace UnityEngine.SceneManagement
             if (s == null) return false;
             Moteur.SceneActive = s;
             return true;
-        }
-        public static void MoveGameObjectToScene(GameObject go, Scene scene)
-        {
-            go.transform.root.gameObject.sceneRacine = Moteur.SceneParPoignee(scene.handle);
-            Moteur.Eveiller(go);
         }
     }
 }

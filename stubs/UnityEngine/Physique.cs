@@ -109,12 +109,9 @@ namespace UnityEngine
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
-        public bool isKinematic { get; set; }
-        public bool IsSleeping() => dort;
-        private bool dort;
 
-        public void WakeUp() { dort = false; }
-        public void Sleep() { dort = true; }
+        // Sans simulation, le corps ne s'endort jamais : rien à réveiller.
+        public void WakeUp() { }
 
         public void AddForce(Vector3 force, ForceMode mode)
         {

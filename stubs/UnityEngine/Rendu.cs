@@ -176,8 +176,6 @@ namespace UnityEngine
             this.triangles[submesh] = triangles.ToArray();
         }
 
-        public int[] GetTriangles(int submesh) => (int[])triangles[submesh].Clone();
-
         public void RecalculateBounds()
         {
             if (sommets.Length == 0)
@@ -249,7 +247,6 @@ namespace UnityEngine
         public Color GetColor(string name) => couleurs.TryGetValue(name, out Color c) ? c : default;
         public void SetColor(string name, Color value) => couleurs[name] = value;
 
-        public float GetFloat(string name) => nombres.TryGetValue(name, out float f) ? f : 0f;
         public void SetFloat(string name, float value) => nombres[name] = value;
     }
 
@@ -289,12 +286,6 @@ namespace UnityEngine
         {
             VerifierLisible();
             pixels[y * width + x] = color;
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            VerifierLisible();
-            return pixels[y * width + x];
         }
 
         public void SetPixels(Color[] colors)

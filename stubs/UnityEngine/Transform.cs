@@ -22,13 +22,9 @@ namespace UnityEngine
             return parentT != null ? parentT.VersMonde() * m : m;
         }
 
-        public Matrix4x4 localToWorldMatrix => VersMonde();
-        public Matrix4x4 worldToLocalMatrix => VersMonde().inverse;
-
         public Vector3 localPosition { get => posLocale; set => posLocale = value; }
         public Quaternion localRotation { get => rotLocale; set => rotLocale = Quaternion.Normaliser(value); }
         public Vector3 localScale { get => echelleLocale; set => echelleLocale = value; }
-        public Vector3 localEulerAngles { get => rotLocale.eulerAngles; set => rotLocale = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -56,9 +52,6 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 p) => VersMonde().MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => VersMonde().inverse.MultiplyPoint3x4(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => VersMonde().MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => VersMonde().inverse.MultiplyVector(v);
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
 
@@ -129,8 +122,6 @@ namespace UnityEngine
                 if (t == p) return true;
             return false;
         }
-
-        public int GetSiblingIndex() => parentT != null ? parentT.enfants.IndexOf(this) : 0;
 
         public IEnumerator GetEnumerator() => new List<Transform>(enfants).GetEnumerator();
     }
