@@ -47,15 +47,23 @@ namespace GreenHills.Tests
             Object.FindObjectsOfType<AnimatedObjectTrigger>()
                 .OrderBy(t => (t.transform.position - maison.position).sqrMagnitude).First();
 
+        /// <summary>
+        /// Second entre aussi ; les deux joueurs se tiennent à découvert, loin l'un de l'autre. Mort,
+        /// le joueur local suivra Second (l'ambiance reste celle de Green Hills).
+        /// </summary>
+        private static void DeuxJoueursDehors(Partie p)
+        {
+            p.EntreePrincipale.TeleportPlayerClientRpc(1);
+            p.Joueur.transform.position = p.Dome.TransformPoint(new Vector3(20f, 0.3f, 20f));
+            p.Second.transform.position = p.Dome.TransformPoint(new Vector3(-20f, 0.3f, -20f));
+            p.Joueur.spectatedPlayerScript = p.Second;
+        }
+
         [Fact]
         public void LaNuitNoireAmeneUnSourireParJoueurQuiTueLeJoueurLocalPousseLaBennePuisSEfface()
         {
             Partie p = Banc.Entree(Reglages(("Smiles", "Grace period for a player entering at night (seconds)", "3")));
-            p.EntreePrincipale.TeleportPlayerClientRpc(1);
-            p.Joueur.transform.position = p.Dome.TransformPoint(new Vector3(20f, 0.3f, 20f));
-            p.Second.transform.position = p.Dome.TransformPoint(new Vector3(-20f, 0.3f, -20f));
-            // Mort, le joueur local suivra Second (l'ambiance reste celle de Green Hills).
-            p.Joueur.spectatedPlayerScript = p.Second;
+            DeuxJoueursDehors(p);
 
             // Le fondu de la nuit n'amène encore personne.
             Niveau.JusquA(p, Nuit + 0.1f);
@@ -203,10 +211,7 @@ namespace GreenHills.Tests
         public void AuDelaDuMaximumLesChanceuxRestentEpargnesEtLeReglageCoupeLesSourires()
         {
             Partie p = Banc.Entree(Reglages(("Smiles", "Maximum number", "1")));
-            p.EntreePrincipale.TeleportPlayerClientRpc(1);
-            p.Joueur.transform.position = p.Dome.TransformPoint(new Vector3(20f, 0.3f, 20f));
-            p.Second.transform.position = p.Dome.TransformPoint(new Vector3(-20f, 0.3f, -20f));
-            p.Joueur.spectatedPlayerScript = p.Second;
+            DeuxJoueursDehors(p);
             Niveau.JusquA(p, NuitNoire + 0.001f);
             Assert.NotNull(Banc.Ligne("[Sourires] nuit 1 : 1 Sourire(s), 1 chanceux."));
             PlayerControllerB vise = SourireDe(p, p.Joueur) != null ? p.Joueur : p.Second;
