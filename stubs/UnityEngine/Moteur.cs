@@ -82,7 +82,7 @@ namespace UnityEngine
             return s != null ? new Scene(s.poignee) : default;
         }
 
-        private static bool EnScene(GameObject go)
+        internal static bool EnScene(GameObject go)
         {
             Scene2 s = go.transform.root.gameObject.sceneRacine;
             return s != null && s.chargee;
@@ -123,7 +123,7 @@ namespace UnityEngine
             if (!inactifs && !go.activeInHierarchy) return;
             foreach (Component c in go.composants)
                 if (!c.detruit && c is T t) liste.Add(t);
-            foreach (Transform enfant in go.transform.enfants.ToList())
+            foreach (Transform enfant in go.transform.enfants)
                 Parcourir(enfant.gameObject, inactifs, liste);
         }
 

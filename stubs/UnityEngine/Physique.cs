@@ -144,9 +144,9 @@ namespace UnityEngine
             bool declencheurs = qti == QueryTriggerInteraction.Collide
                 || (qti == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
             Collider.tous.RemoveAll(c => c.detruit);
-            foreach (Collider c in Collider.tous.ToList())
+            foreach (Collider c in Collider.tous)
             {
-                if (!c.enabled || c.gameObject == null || !c.gameObject.activeInHierarchy || !c.gameObject.scene.isLoaded) continue;
+                if (!c.enabled || c.gameObject == null || !c.gameObject.activeInHierarchy || !Moteur.EnScene(c.gameObject)) continue;
                 if ((masque & (1 << c.gameObject.layer)) == 0) continue;
                 if (c.isTrigger && !declencheurs) continue;
                 yield return c;
