@@ -509,6 +509,11 @@ namespace GreenHills.Exemple
             p.TenuDansLeTiroir.isHeld = true;
         }
 
+        /// <summary>La porte d'une maison : le déclencheur de porte le plus proche de son origine.</summary>
+        public static AnimatedObjectTrigger PorteDe(Transform maison) =>
+            Object.FindObjectsOfType<AnimatedObjectTrigger>()
+                .OrderBy(t => (t.transform.position - maison.position).sqrMagnitude).FirstOrDefault();
+
         public static void Avancer(float secondes, float dt = Pas)
         {
             for (float t = 0f; t < secondes - 1e-4f; t += dt) Moteur.Image(dt);

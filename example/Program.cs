@@ -87,7 +87,7 @@ namespace GreenHills.Exemple
 
             // Un monstre du jeu marche jusqu'à une porte de maison.
             Transform visitee = p.Maisons[2];
-            AnimatedObjectTrigger porte = PorteDe(visitee);
+            AnimatedObjectTrigger porte = Niveau.PorteDe(visitee);
             Vector3 depart = visitee.TransformPoint(new Vector3(2.4f, 0f, 20f));
             var rodeur = p.Manche.SpawnEnemyGameObject(depart, 180f, 0, p.Rodeur);
             rodeur.TryGet(out NetworkObject objetRodeur);
@@ -106,7 +106,7 @@ namespace GreenHills.Exemple
                 Niveau.JusquA(p, heureNuit + 0.05f);
                 Etat(p, "tombée de la nuit");
                 float ecartMax = 0f;
-                Transform battant = PorteDe(abri)?.transform.Find("Battant");
+                Transform battant = Niveau.PorteDe(abri)?.transform.Find("Battant");
                 Vector3 repos = battant != null ? battant.localPosition : Vector3.zero;
                 bool coups = false;
                 Niveau.JusquA(p, heureNuit + 0.9f, () =>
@@ -129,7 +129,7 @@ namespace GreenHills.Exemple
                 apparatus.parentObject = p.Second.transform;
                 apparatus.EquipItem();
                 // Second ressort devant la maison.
-                p.Second.transform.position = PorteDe(MaisonDe(p, apparatus.transform.position)).transform.position + new Vector3(0f, 0.5f, 6f);
+                p.Second.transform.position = Niveau.PorteDe(MaisonDe(p, apparatus.transform.position)).transform.position + new Vector3(0f, 0.5f, 6f);
             }
             Niveau.Avancer(12f);
             Mannequins(p, "au-dehors");
@@ -160,10 +160,6 @@ namespace GreenHills.Exemple
             Niveau.JusquA(p, 24f);
             Dire("fin de la journée (" + Moteur.Exceptions.Count + " exception(s) dans le jeu).");
         }
-
-        private static AnimatedObjectTrigger PorteDe(Transform maison) =>
-            Object.FindObjectsOfType<AnimatedObjectTrigger>()
-                .OrderBy(t => (t.transform.position - maison.position).sqrMagnitude).FirstOrDefault();
 
         private static Transform MaisonDe(Partie p, Vector3 position) =>
             p.Maisons.OrderBy(m => (m.position - position).sqrMagnitude).First();

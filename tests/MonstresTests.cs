@@ -20,10 +20,6 @@ namespace GreenHills.Tests
             return objet.GetComponent<T>();
         }
 
-        private static AnimatedObjectTrigger PorteDe(Transform maison) =>
-            Object.FindObjectsOfType<AnimatedObjectTrigger>()
-                .OrderBy(t => (t.transform.position - maison.position).sqrMagnitude).First();
-
         // Le centre du battant : c'est de là que les distances aux monstres sont prises.
         private static Vector3 CentreDe(AnimatedObjectTrigger porte) => porte.GetComponentInChildren<MeshRenderer>().bounds.center;
 
@@ -130,7 +126,7 @@ namespace GreenHills.Tests
             }
 
             Niveau.Avancer(2.5f);
-            AnimatedObjectTrigger porte = PorteDe(p.Maisons[2]);
+            AnimatedObjectTrigger porte = Niveau.PorteDe(p.Maisons[2]);
             Vector3 centre = CentreDe(porte);
             Vector3 sol = new Vector3(centre.x, p.Maisons[2].position.y, centre.z);
             EnemyAI rodeur = Apparu<EnemyAI>(p, sol + new Vector3(0f, 0f, 2f), p.Rodeur);
@@ -148,7 +144,7 @@ namespace GreenHills.Tests
             Partie p = Banc.Entree(Banc.Config(("Masked", "Masked per game", "0"), ("Nights", "Night times", "6.3"),
                 ("Nights", "Fade duration (seconds)", "0"), ("Nights", "Duration of each night (seconds)", "10")));
             Niveau.Avancer(2.5f);
-            AnimatedObjectTrigger[] portes = p.Maisons.Select(PorteDe).ToArray();
+            AnimatedObjectTrigger[] portes = p.Maisons.Select(Niveau.PorteDe).ToArray();
             Vector3[] devant = portes.Select(CentreDe).Select(c => new Vector3(c.x, p.Dome.position.y, c.z + 1f)).ToArray();
 
             // Un joueur referme la porte devant le monstre : elle reste close 2 s, puis se rouvre.

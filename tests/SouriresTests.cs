@@ -43,10 +43,6 @@ namespace GreenHills.Tests
             return s == null ? null : Banc.Lire<GameObject>(s, "go").transform;
         }
 
-        private static AnimatedObjectTrigger PorteDe(Transform maison) =>
-            Object.FindObjectsOfType<AnimatedObjectTrigger>()
-                .OrderBy(t => (t.transform.position - maison.position).sqrMagnitude).First();
-
         /// <summary>
         /// Second entre aussi ; les deux joueurs se tiennent à découvert, loin l'un de l'autre. Mort,
         /// le joueur local suivra Second (l'ambiance reste celle de Green Hills).
@@ -165,7 +161,7 @@ namespace GreenHills.Tests
             // La première maison tourne sa porte (+z) à l'opposé du centre du dôme, d'où viennent
             // les Sourires ; le joueur local attend derrière elle.
             Transform maison = p.Maisons[0];
-            AnimatedObjectTrigger porte = PorteDe(maison);
+            AnimatedObjectTrigger porte = Niveau.PorteDe(maison);
             Transform battant = porte.transform.Find("Battant");
             Vector3 repos = battant.localPosition;
             p.Joueur.transform.position = maison.TransformPoint(new Vector3(0f, 3.3f, -16f));
