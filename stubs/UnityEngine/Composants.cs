@@ -21,10 +21,6 @@ namespace UnityEngine
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Moteur.SceneActive) { }
-        public GameObject(string name, params Type[] components) : this(name, Moteur.SceneActive)
-        {
-            foreach (Type type in components) AddComponent(type);
-        }
 
         internal GameObject(string name, Moteur.Scene2 scene)
         {
@@ -63,7 +59,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => Moteur.Premier<T>(composants);
-        public Component GetComponent(Type type) => composants.FirstOrDefault(c => !c.detruit && type.IsInstanceOfType(c));
         public T[] GetComponents<T>() => composants.Where(c => !c.detruit).OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => t.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => t.GetComponentsInChildren<T>(includeInactive);
@@ -85,7 +80,6 @@ namespace UnityEngine
         public bool CompareTag(string nom) => go.tag == nom;
 
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public T[] GetComponents<T>() => go.GetComponents<T>();
 
         public T GetComponentInChildren<T>(bool includeInactive = false)

@@ -335,16 +335,16 @@ namespace UnityEngine
 
         // ---------------------------------------------------------------- Instantiate
 
-        internal static GameObject CopierHierarchie(GameObject source, Transform parent, Vector3? position, Quaternion? rotation,
-            Dictionary<Object, Object> table)
+        internal static GameObject CopierHierarchie(GameObject source, Transform parent, Vector3 position, Quaternion rotation)
         {
+            var table = new Dictionary<Object, Object>();
             Scene2 scene = parent != null ? parent.root.gameObject.sceneRacine : SceneActive;
             GameObject racine = Construire(source, table);
             racine.name = source.name + "(Clone)";
             racine.sceneRacine = scene;
             if (parent != null) racine.transform.Rattacher(parent);
-            if (position.HasValue) racine.transform.position = position.Value;
-            if (rotation.HasValue) racine.transform.rotation = rotation.Value;
+            racine.transform.position = position;
+            racine.transform.rotation = rotation;
             foreach (var paire in table)
                 if (paire.Key is Component sc && paire.Value is Component cc && !(sc is Transform)) CopierChamps(sc, cc, table);
             Eveiller(racine);

@@ -1,10 +1,7 @@
 // Stand-in de UnityEngine.Object et de ScriptableObject : identité, nom, destruction (un objet
 // détruit vaut null, comme dans Unity), copie par Instantiate et recherche des objets vivants.
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -15,7 +12,7 @@ namespace UnityEngine
     public class Object
     {
         private static int prochainId = 1;
-        private int id;
+        private readonly int id;
         private string nom = "";
         internal bool detruit;
 
@@ -54,33 +51,13 @@ namespace UnityEngine
             Moteur.Detruire(o);
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Copier(original, null, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Copier(original, parent, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-            Copier(original, null, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            Copier(original, parent, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) =>
-            Copier(original, null, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) =>
-            Copier(original, parent, position, rotation);
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation) =>
+            Instantiate(original, position, rotation, null);
 
-        private static T Copier<T>(T original, Transform parent, Vector3? position, Quaternion? rotation) where T : Object
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation, Transform parent)
         {
             if (!Vivant(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            if (source == null)
-            {
-                // Un asset (matériau, maillage...) : copie de ses champs.
-                var copie = (T)original.MemberwiseClone();
-                copie.id = prochainId++;
-                copie.name = original.name + "(Clone)";
-                return copie;
-            }
-            var table = new Dictionary<Object, Object>();
-            GameObject clone = Moteur.CopierHierarchie(source, parent, position, rotation, table);
-            if (original is GameObject) return clone as T;
-            return (T)table[original];
+            return Moteur.CopierHierarchie(original, parent, position, rotation);
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object => Moteur.Trouver<T>(false).ToArray();
