@@ -185,9 +185,9 @@ namespace GreenHills
                 libres.Remove(t);
                 EntranceTeleport v = vraies[hasard.Next(vraies.Count)];
                 t.gameObject.SetActive(true);
-                // A slot whose handle cannot be built is turned off again, and the loop still
-                // counts that pass.
-                if (!CreerPoignee(t, v)) { t.gameObject.SetActive(false); continue; }
+                // A slot whose handle cannot be built is turned off again, and that pass is not
+                // counted.
+                if (!CreerPoignee(t, v)) { t.gameObject.SetActive(false); n--; continue; }
                 journal.Add(t.name + " -> sortie n°" + v.entranceId);
             }
             if (journal.Count > 0)
@@ -282,7 +282,12 @@ namespace GreenHills
                 // off phases the sky follows PriseLaNuit.
                 AppliquerFondu(coulé ? 0f : (GreenHillsAnimations.PriseLaNuit ? 1f : 0f));
             }
-            else AppliquerFondu(duree <= 0.01f ? cible : Mathf.MoveTowards(nuitT, cible, Time.deltaTime / durée));
+            else
+            {
+                // Fin de l'alerte : couleurs d'origine reposées et fondu réappliqué en entier.
+                if (segmentPrecedent != -2) { segmentPrecedent = -2; Restaurer(); float n = nuitT; nuitT = -1f; AppliquerFondu(n); }
+                AppliquerFondu(duree <= 0.01f ? cible : Mathf.MoveTowards(nuitT, cible, Time.deltaTime / durée));
+            }
 
             float f = 1f - sombreActuel;
             float soleilRéglé = GreenHillsPlugin.IntensiteSoleil != null ? GreenHillsPlugin.IntensiteSoleil.Value : 6f;

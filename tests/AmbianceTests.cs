@@ -270,6 +270,7 @@ namespace GreenHills.Tests
             Assert.True(AngleHorizontal(n0.forward, n0.position - oeil.position) < 0.5f);
 
             // Mode rouge : après le clignotement, ciel et nuages rouges ; les nuages restent calmes 10 s.
+            Color soleil = a.soleil.color;
             GreenHillsAnimations.Declencher();
             float debut = Time.time;
             Niveau.Avancer(1.5f);
@@ -296,6 +297,13 @@ namespace GreenHills.Tests
                 fouFace = Mathf.Max(fouFace, face);
             }
             Assert.True(fouPlace >= 30f && fouFace >= 30f, $"écarts après les 10 s : place {fouPlace}, face {fouFace}");
+
+            // Fin de l'alerte en plein rouge, de jour : ciel, nuages et soleil reprennent leurs couleurs.
+            Object.Destroy(p.Extras.GetComponent<GreenHillsAnimations>());
+            Niveau.Avancer(0.1f);
+            Assert.Equal("GH_Ciel_Clair", a.dome.sharedMaterial.GetTexture("_UnlitColorMap").name);
+            Assert.Equal(Color.white, n0.GetComponentInChildren<Renderer>().sharedMaterial.GetColor("_UnlitColor"));
+            Assert.Equal(soleil, a.soleil.color);
         }
 
         // ------------------------------------------------------------------ travail 7
