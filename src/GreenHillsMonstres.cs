@@ -144,7 +144,7 @@ namespace GreenHills
 
         private void OnDestroy()
         {
-            foreach (Sourire s in sourires) if (s.go != null) Object.Destroy(s.go);
+            foreach (Sourire s in sourires) if (s.go != null) { Object.Destroy(s.go.GetComponent<MeshFilter>().sharedMesh); Object.Destroy(s.go); }
             sourires.Clear();
         }
 
@@ -181,7 +181,7 @@ namespace GreenHills
         /// </summary>
         private void DebutNuit(int nuit)
         {
-            foreach (Sourire m in sourires) if (m.go != null) Object.Destroy(m.go);
+            foreach (Sourire m in sourires) if (m.go != null) { Object.Destroy(m.go.GetComponent<MeshFilter>().sharedMesh); Object.Destroy(m.go); }
             sourires.Clear();
             chanceux.Clear();
 
@@ -395,7 +395,7 @@ namespace GreenHills
                 {
                     s.disparition += Time.deltaTime;
                     ArreterCoups(s); // jamais de nouveau coup contre une porte quittée
-                    if (s.disparition > 0.7f) { Object.Destroy(s.go); sourires.RemoveAt(i); continue; }
+                    if (s.disparition > 0.7f) { Object.Destroy(s.go.GetComponent<MeshFilter>().sharedMesh); Object.Destroy(s.go); sourires.RemoveAt(i); continue; }
                 }
                 else
                 {
@@ -438,7 +438,8 @@ namespace GreenHills
             Maison deja = MaisonDe(s.pos);
             if (deja == null) s.entre = null;       // hors de la maison : plus de note sur son entrée
             else if (s.entre != deja && (deja.porte == null || deja.porte.boolValue)) s.entre = deja;
-            bool dedans = maisonCible != null && s.entre == maisonCible;
+            // Comparé par la maison elle-même : la recherche des maisons recrée leurs entrées.
+            bool dedans = maisonCible != null && s.entre != null && s.entre.t == maisonCible.t;
             // au sol dès que la porte de la cible est close et qu'il n'est pas entré, ou quand la cible
             // est dans la benne : le trajet rampe alors au ras du sol en contournant les maisons
             bool terre = (maisonCible != null && derriere && !dedans) || (maisonCible == null && DansLaBenne(p));

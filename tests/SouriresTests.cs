@@ -204,6 +204,38 @@ namespace GreenHills.Tests
         }
 
         [Fact]
+        public void EntreParLaPorteOuverteLeSourireResteDansLaMaisonQuandElleSeFerme()
+        {
+            // Petits visages rapides : un pas de 7,5 m les fait passer la porte ouverte.
+            Partie p = Banc.Entree(Reglages(("Smiles", "Size", "1"), ("Smiles", "Starting speed (m per s)", "150"),
+                ("Smiles", "Acceleration (m per s each second)", "0"), ("Smiles", "Final acceleration (m per s each second)", "0")));
+            DeuxJoueursDehors(p);
+            Transform maison = p.Maisons[0];
+            AnimatedObjectTrigger porte = Niveau.PorteDe(maison);
+            porte.TriggerAnimationNonPlayer();
+            Assert.True(porte.boolValue);
+            p.Second.transform.position = maison.TransformPoint(new Vector3(0f, 0.5f, 0f));
+            Niveau.JusquA(p, NuitNoire + 0.001f);
+            Transform visage = VisageDe(p, p.Second);
+            Func<bool> dedans = () => GreenHillsMonstres.DansMaison(maison, visage.position);
+            for (int i = 0; i < 200 && !dedans(); i++) Moteur.Image(Niveau.Pas);
+            Niveau.Avancer(0.5f);
+            Assert.True(dedans());
+
+            // La porte se ferme derrière lui ; les maisons sont relevées de nouveau (toutes les 5 s).
+            porte.TriggerAnimationNonPlayer();
+            bool resteDedans = true, coups = false;
+            for (int i = 0; i < 140; i++)
+            {
+                Moteur.Image(Niveau.Pas);
+                resteDedans &= dedans();
+                coups |= visage.GetComponents<AudioSource>().Any(a => a.isPlaying && a.clip.name == "GreenHills_Coups");
+            }
+            Assert.True(resteDedans);
+            Assert.False(coups);
+        }
+
+        [Fact]
         public void AuDelaDuMaximumLesChanceuxRestentEpargnesEtLeReglageCoupeLesSourires()
         {
             Partie p = Banc.Entree(Reglages(("Smiles", "Maximum number", "1")));
