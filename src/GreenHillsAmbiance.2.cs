@@ -205,11 +205,12 @@ namespace GreenHills
                 // Doors are drawn with replacement, so several slots may copy the same door.
                 EntranceTeleport vraie = vraies[random.Next(vraies.Count)];
                 zone.gameObject.SetActive(true);
-                // A failed slot is turned back off. It has already left 'libres', so it is not
-                // drawn again.
+                // A failed slot is turned back off and not counted. It has already left 'libres',
+                // so it is not drawn again.
                 if (!CreerPoignee(zone, vraie))
                 {
                     zone.gameObject.SetActive(false);
+                    c--;
                     continue;
                 }
                 ajoutees.Add($"{zone.name} -> sortie n°{vraie.entranceId}");
