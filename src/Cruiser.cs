@@ -26,7 +26,8 @@ namespace GreenHills
         internal static GreenHillsCruiser Instance;
 
         void Awake() { Instance = this; }
-        void OnDestroy() { if (Instance == this) Instance = null; }
+        // La préparation de la peinture meurt avec ce composant : une autre pourra la reprendre.
+        void OnDestroy() { if (Instance == this) Instance = null; Peinture.enCours = false; }
 
         /// <summary>
         /// A missing config entry counts as enabled, for both the paint and the vehicle.
@@ -57,8 +58,9 @@ namespace GreenHills
                 if (Time.time - debut > 180f) break;
                 yield return null;
             }
-            // On attend que la peinture soit prête (60 s au plus depuis le début).
-            while (!Peinture.Prete && Time.time - debut < 60f)
+            // On attend que la peinture soit prête (60 s au plus depuis le début), si elle est demandée.
+            while ((GreenHillsPlugin.CruiserBlanc == null || GreenHillsPlugin.CruiserBlanc.Value)
+                   && !Peinture.Prete && Time.time - debut < 60f)
                 yield return null;
             yield return new WaitForSeconds(1f);
 
@@ -258,7 +260,7 @@ namespace GreenHills
         /// </summary>
         private static readonly Dictionary<Material, Material> copies = new Dictionary<Material, Material>();
         private static readonly Dictionary<Texture, Texture2D> textures = new Dictionary<Texture, Texture2D>();
-        private static bool enCours;
+        internal static bool enCours;
         internal static bool Prete;
         /// <summary>
         /// Every source is resampled to 2048 × 2048, so the pixel, label and stack arrays each hold

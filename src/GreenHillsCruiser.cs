@@ -26,6 +26,8 @@ namespace GreenHills
             {
                 Instance = null;
             }
+            // La préparation de la peinture meurt avec ce composant : une autre pourra la reprendre.
+            Peinture.enCours = false;
         }
 
         //==== Pose du Cruiser, sur le serveur uniquement ====
@@ -61,8 +63,9 @@ namespace GreenHills
             }
             // Both waits count from debut, so the paint wait adds no time once generation has
             // taken 60 s or more. Preparer sets Prete on every exit, including when no texture is
-            // found.
-            while (!Peinture.Prete && Time.time - debut < 60f)
+            // found; without the white paint nothing is prepared and nothing is awaited.
+            while ((GreenHillsPlugin.CruiserBlanc == null || GreenHillsPlugin.CruiserBlanc.Value)
+                && !Peinture.Prete && Time.time - debut < 60f)
             {
                 yield return null;
             }
@@ -282,7 +285,7 @@ namespace GreenHills
     //==========================================================
     internal static class Peinture
     {
-        private static bool enCours;
+        internal static bool enCours;
         internal static bool Prete;
 
         // Copie blanchie de chaque matériau d'origine.
