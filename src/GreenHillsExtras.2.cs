@@ -406,7 +406,7 @@ namespace GreenHills
                 }
                 foreach (Renderer r in cibles)
                 {
-                    if (r != null && !soleilsCaches.Contains(r))
+                    if (r != null && r.enabled && !soleilsCaches.Contains(r))
                     {
                         soleilsCaches.Add(r);
                     }

@@ -145,7 +145,7 @@ public class GreenHillsGenerateur : MonoBehaviour
     {
         // One gold material serves every roof material, built from the first source encountered.
         if (materielOr != null) return materielOr;
-        materielOr = new Material(source) { name = "M_Toit_Dore" };
+        materielOr = Garde(new Material(source) { name = "M_Toit_Dore" });
         if (materielOr.HasProperty("_BaseColorMap"))  materielOr.SetTexture("_BaseColorMap", null);
         if (materielOr.HasProperty("_MainTex"))       materielOr.SetTexture("_MainTex", null);
         if (materielOr.HasProperty("_BaseColor"))     materielOr.SetColor("_BaseColor", Or);
