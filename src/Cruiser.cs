@@ -36,7 +36,8 @@ namespace GreenHills
         {
             // Sur toutes les machines : la peinture est préparée ; seul le
             // serveur pose le Cruiser.
-            if (GreenHillsPlugin.CruiserBlanc == null || GreenHillsPlugin.CruiserBlanc.Value)
+            bool blanc = GreenHillsPlugin.CruiserBlanc == null || GreenHillsPlugin.CruiserBlanc.Value;
+            if (blanc)
                 StartCoroutine(Peinture.Preparer());
             NetworkManager reseau = NetworkManager.Singleton;
             // Only the server spawns the vehicle. Clients stop here after starting the paint.
@@ -59,8 +60,7 @@ namespace GreenHills
                 yield return null;
             }
             // On attend que la peinture soit prête (60 s au plus depuis le début), si elle est demandée.
-            while ((GreenHillsPlugin.CruiserBlanc == null || GreenHillsPlugin.CruiserBlanc.Value)
-                   && !Peinture.Prete && Time.time - debut < 60f)
+            while (blanc && !Peinture.Prete && Time.time - debut < 60f)
                 yield return null;
             yield return new WaitForSeconds(1f);
 

@@ -284,9 +284,10 @@ namespace GreenHills
             }
             else
             {
+                float t = duree <= 0.01f ? cible : Mathf.MoveTowards(nuitT, cible, Time.deltaTime / durée);
                 // Fin de l'alerte : couleurs d'origine reposées et fondu réappliqué en entier.
-                if (segmentPrecedent != -2) { segmentPrecedent = -2; Restaurer(); float n = nuitT; nuitT = -1f; AppliquerFondu(n); }
-                AppliquerFondu(duree <= 0.01f ? cible : Mathf.MoveTowards(nuitT, cible, Time.deltaTime / durée));
+                if (segmentPrecedent != -2) { segmentPrecedent = -2; Restaurer(); nuitT = -1f; }
+                AppliquerFondu(t);
             }
 
             float f = 1f - sombreActuel;

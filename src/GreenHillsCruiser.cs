@@ -35,7 +35,8 @@ namespace GreenHills
         {
             // La peinture blanche est préparée en arrière-plan dès l'arrivée dans le niveau,
             // pour qu'elle soit prête quand le Cruiser arrive.
-            if (GreenHillsPlugin.CruiserBlanc == null || GreenHillsPlugin.CruiserBlanc.Value)
+            bool blanc = GreenHillsPlugin.CruiserBlanc == null || GreenHillsPlugin.CruiserBlanc.Value;
+            if (blanc)
             {
                 StartCoroutine(Peinture.Preparer());
             }
@@ -64,8 +65,7 @@ namespace GreenHills
             // Both waits count from debut, so the paint wait adds no time once generation has
             // taken 60 s or more. Preparer sets Prete on every exit, including when no texture is
             // found; without the white paint nothing is prepared and nothing is awaited.
-            while ((GreenHillsPlugin.CruiserBlanc == null || GreenHillsPlugin.CruiserBlanc.Value)
-                && !Peinture.Prete && Time.time - debut < 60f)
+            while (blanc && !Peinture.Prete && Time.time - debut < 60f)
             {
                 yield return null;
             }

@@ -120,6 +120,13 @@ namespace GreenHills
         /// </summary>
         private static readonly Vector3 DevantPorte = new Vector3(2.4f, 2.1f, 8.2f);
 
+        // le visage et son maillage, créé pour lui seul par CreerVisage
+        private static void Effacer(GameObject visage)
+        {
+            Object.Destroy(visage.GetComponent<MeshFilter>().sharedMesh);
+            Object.Destroy(visage);
+        }
+
         // point devant la porte, relevé et reculé selon la taille du visage
         private static Vector3 Devant(Maison m, Sourire s) =>
             m.t.TransformPoint(new Vector3(DevantPorte.x, DevantPorte.y + s.echelle * 0.9f, DevantPorte.z + s.echelle * 1.3f));
@@ -144,7 +151,7 @@ namespace GreenHills
 
         private void OnDestroy()
         {
-            foreach (Sourire s in sourires) if (s.go != null) { Object.Destroy(s.go.GetComponent<MeshFilter>().sharedMesh); Object.Destroy(s.go); }
+            foreach (Sourire s in sourires) if (s.go != null) Effacer(s.go);
             sourires.Clear();
         }
 
@@ -181,7 +188,7 @@ namespace GreenHills
         /// </summary>
         private void DebutNuit(int nuit)
         {
-            foreach (Sourire m in sourires) if (m.go != null) { Object.Destroy(m.go.GetComponent<MeshFilter>().sharedMesh); Object.Destroy(m.go); }
+            foreach (Sourire m in sourires) if (m.go != null) Effacer(m.go);
             sourires.Clear();
             chanceux.Clear();
 
@@ -395,7 +402,7 @@ namespace GreenHills
                 {
                     s.disparition += Time.deltaTime;
                     ArreterCoups(s); // jamais de nouveau coup contre une porte quittée
-                    if (s.disparition > 0.7f) { Object.Destroy(s.go.GetComponent<MeshFilter>().sharedMesh); Object.Destroy(s.go); sourires.RemoveAt(i); continue; }
+                    if (s.disparition > 0.7f) { Effacer(s.go); sourires.RemoveAt(i); continue; }
                 }
                 else
                 {
