@@ -12,7 +12,7 @@ using Object = UnityEngine.Object;
 
 namespace GreenHills.Tests
 {
-    // Travaux 4 à 8 : GreenHillsAmbiance, appelée par Unity (Awake, Start, LateUpdate) dans le niveau.
+    // GreenHillsAmbiance, appelée par Unity (Awake, Start, LateUpdate) dans le niveau.
     public class AmbianceTests
     {
         // ------------------------------------------------------------------ outils
@@ -71,7 +71,7 @@ namespace GreenHills.Tests
             }
         }
 
-        // ------------------------------------------------------------------ travail 4
+        // ------------------------------------------------------------------ lumière de l'intérieur
 
         [Fact]
         public void EntrerEclaireLeDomeEtSortirRendLeJeuCommeAvant()
@@ -122,7 +122,7 @@ namespace GreenHills.Tests
             Assert.False(p.Sons.ambienceAudioNonDiagetic.mute);
         }
 
-        // ------------------------------------------------------------------ travail 5
+        // ------------------------------------------------------------------ jour et nuit
 
         [Fact]
         public void LaNuitTombeALHeureRegleePuisLeJourRevient()
@@ -226,7 +226,7 @@ namespace GreenHills.Tests
             Assert.True(a.PleinJour);
         }
 
-        // ------------------------------------------------------------------ travail 6
+        // ------------------------------------------------------------------ nuages
 
         [Fact]
         public void LesNuagesDeriventHorsDeVueFontFaceEtDeviennentFousEnRouge()
@@ -306,7 +306,7 @@ namespace GreenHills.Tests
             Assert.Equal(soleil, a.soleil.color);
         }
 
-        // ------------------------------------------------------------------ travail 7
+        // ------------------------------------------------------------------ sorties de secours
 
         [Fact]
         public void LesSortiesSontCompleteesACinqMontreesDePresEtEchangeesApresUsage()
@@ -420,7 +420,7 @@ namespace GreenHills.Tests
             Assert.NotEqual(places[sortieA], sortieA.localPosition);
         }
 
-        // ------------------------------------------------------------------ travail 8
+        // ------------------------------------------------------------------ plafond du dôme
 
         [Fact]
         public void LePlafondDuDomeRepousseUnJoueurEnLAir()

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace GreenHills.Tests
 {
-    // Travail 1 : le plug-in chargé comme BepInEx le charge.
+    // Le plug-in chargé comme BepInEx le charge.
     public class ChargementTests
     {
         [Fact]

@@ -8,7 +8,7 @@ using Object = UnityEngine.Object;
 
 namespace GreenHills.Tests
 {
-    // Travail 22 : le Cruiser abandonné sur une route, posé une fois, tenu en place, peint en blanc.
+    // Le Cruiser abandonné sur une route, posé une fois, tenu en place, peint en blanc.
     public class CruiserTests
     {
         private static readonly Color32 Blanc = new Color32(236, 236, 232, 255);

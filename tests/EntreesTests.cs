@@ -5,7 +5,7 @@ using Xunit;
 
 namespace GreenHills.Tests
 {
-    // Travail 9 : l'arrivée au hasard dans la vallée quand on entre par l'entrée principale.
+    // L'arrivée au hasard dans la vallée quand on entre par l'entrée principale.
     public class EntreesTests
     {
         private const float RayonUtile = 650f - 160f;

@@ -9,7 +9,7 @@ using Object = UnityEngine.Object;
 
 namespace GreenHills.Tests
 {
-    // Travaux 10 (filtre d'image), 11 (la lune cachée et muette à l'intérieur) et 12 (musique et fond sonore).
+    // Filtre d'image, lune cachée et muette à l'intérieur, musique et fond sonore.
     public class ExtrasTests
     {
         private const string Nuit = "6.1"; // la nuit tombe 6 s après le début de la journée
@@ -38,7 +38,7 @@ namespace GreenHills.Tests
         private static void Charger(StormyWeather orage, GrabbableObject objet) =>
             Banc.Champ(typeof(StormyWeather), "setStaticGrabbableObject").SetValue(orage, objet);
 
-        // ------------------------------------------------------------------ travail 10
+        // ------------------------------------------------------------------ filtre d'image
 
         [Fact]
         public void LeFiltreEblouissantEstPoseALInterieurAvecSonIntensiteEtRetireALaSortie()
@@ -85,7 +85,7 @@ namespace GreenHills.Tests
             Assert.True(premier == null);
         }
 
-        // ------------------------------------------------------------------ travail 11
+        // ------------------------------------------------------------------ la lune à l'intérieur
 
         [Fact]
         public void ALInterieurLeCielLeDecorEtLesSonsDeLaLuneSontCachesPuisRendusALaSortie()
@@ -204,7 +204,7 @@ namespace GreenHills.Tests
             Assert.False(p.Gresillement.isPlaying);
         }
 
-        // ------------------------------------------------------------------ travail 12
+        // ------------------------------------------------------------------ musique et fond sonore
 
         [Fact]
         public void LaMusiqueDuJourJoueSurLesHautParleursFondAuCoucherEtSeTaitDansLaNuitAvecLeFondSonore()

@@ -11,7 +11,7 @@ using Object = UnityEngine.Object;
 
 namespace GreenHills.Tests
 {
-    // Travaux 20 et 21 : la maison dorée et son apparatus, les mannequins du mode rouge.
+    // La maison dorée et son apparatus, les mannequins du mode rouge.
     public class GenerateurTests
     {
         private static readonly Color BleuCiel = new Color(0.4509804f, 0.6784314f, 0.96862745f);
@@ -33,7 +33,7 @@ namespace GreenHills.Tests
             apparatus.EquipItem();
         }
 
-        // ------------------------------------------------------------------ travail 20
+        // ------------------------------------------------------------------ maison dorée et apparatus
 
         // Une maison choisie par la graine devient la maison dorée (maillage de GH_MaisonVide,
         // toit doré, sans emplacements d'objets ni noeuds d'IA de l'étage, meubles retirés, porte
@@ -175,7 +175,7 @@ namespace GreenHills.Tests
             Assert.True(Banc.Dit("[Générateur] l'apparatus a été pris : mode rouge."));
         }
 
-        // ------------------------------------------------------------------ travail 21
+        // ------------------------------------------------------------------ mannequins du mode rouge
 
         private static List<NetworkObject> Mannequins(Partie p) =>
             p.Reseau.SpawnManager.SpawnedObjectsList.Where(n => n.name.StartsWith("GH_Animation")).OrderBy(n => n.NetworkObjectId).ToList();

@@ -11,7 +11,7 @@ using Object = UnityEngine.Object;
 
 namespace GreenHills.Tests
 {
-    // Travaux 14 à 16 : les Masked, les portes des maisons et le calcul des chemins des monstres.
+    // Les Masked, les portes des maisons et le calcul des chemins des monstres.
     public class MonstresTests
     {
         private static T Apparu<T>(Partie p, Vector3 position, EnemyType type) where T : EnemyAI
@@ -25,7 +25,7 @@ namespace GreenHills.Tests
 
         private static int Masked(Partie p) => p.Manche.SpawnedEnemies.OfType<MaskedPlayerEnemy>().Count();
 
-        // ------------------------------------------------------------------ travail 14
+        // ------------------------------------------------------------------ Masked
 
         [Fact]
         public void LesMaskedApparaissentAuxMomentsPrevusDansUneMaisonOuSurLesCollines()
@@ -112,7 +112,7 @@ namespace GreenHills.Tests
             Assert.False(dedans.agent.isStopped);
         }
 
-        // ------------------------------------------------------------------ travail 15
+        // ------------------------------------------------------------------ portes des maisons
 
         [Fact]
         public void LeJourUnMonstreOuvreLaPorteQuIlApprocheEtLesCoquesDesMaisonsSortentDesChemins()
@@ -177,7 +177,7 @@ namespace GreenHills.Tests
             Assert.Equal(1, portes[0].declenchements);
         }
 
-        // ------------------------------------------------------------------ travail 16
+        // ------------------------------------------------------------------ calcul des chemins
 
         [Fact]
         public void LeCalculDesCheminsDonneAuDonjonUneSurfaceParTailleDeMonstreAuxCubesDuReglage()

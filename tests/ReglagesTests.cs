@@ -9,8 +9,8 @@ using Xunit;
 
 namespace GreenHills.Tests
 {
-    // Travail 2 : l'hôte partage ses réglages de jeu, les clients s'en servent ; les heures de nuit.
-    // Travail 3 : les tags de lune par défaut de l'intérieur « Green Hills » pour LethalLevelLoader.
+    // L'hôte partage ses réglages de jeu, les clients s'en servent ; les heures de nuit.
+    // Les tags de lune par défaut de l'intérieur « Green Hills » pour LethalLevelLoader.
     public class ReglagesTests
     {
         private const string Message = "GreenHills.Reglages";

@@ -9,7 +9,7 @@ using Object = UnityEngine.Object;
 
 namespace GreenHills.Tests
 {
-    // Travaux 17 à 19 : les objets des maisons, la mort « sous la carte », le tiroir.
+    // Les objets des maisons, la mort « sous la carte », le tiroir.
     public class ScrapTests
     {
         // Les objets à ramasser de la scène (sans l'apparatus du socle).
@@ -17,7 +17,7 @@ namespace GreenHills.Tests
             Object.FindObjectsOfType<GrabbableObject>().Where(g => g.itemProperties != null && g.itemProperties.isScrap
                 && !(g is LungProp)).ToArray();
 
-        // ------------------------------------------------------------------ travail 17
+        // ------------------------------------------------------------------ objets des maisons
 
         // Pendant l'apparition, la valeur est multipliée par « Scrap value » puis rendue ;
         // chaque maison restée vide reçoit un objet, ajouté aux tableaux synchronisés.
@@ -132,7 +132,7 @@ namespace GreenHills.Tests
             Assert.False(Banc.Dit("[Scrap]"));
         }
 
-        // ------------------------------------------------------------------ travail 18
+        // ------------------------------------------------------------------ mort sous la carte
 
         // Le jeu tue chaque image, sans corps, un joueur sous y = -600 : dans Green Hills, le
         // joueur entré reste en vie et l'annulation n'est signalée qu'une fois.
@@ -178,7 +178,7 @@ namespace GreenHills.Tests
             Assert.True(Meurt(-1000f));
         }
 
-        // ------------------------------------------------------------------ travail 19
+        // ------------------------------------------------------------------ tiroir
 
         // Le tiroir qui s'ouvre emporte l'objet posé dedans (et ses positions de chute), pas
         // l'objet tenu.

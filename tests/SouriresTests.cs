@@ -10,7 +10,7 @@ using Object = UnityEngine.Object;
 
 namespace GreenHills.Tests
 {
-    // Travail 13 : les Sourires de la nuit noire.
+    // Les Sourires de la nuit noire.
     public class SouriresTests
     {
         // Nuit à 7 h 12 (le Cruiser abandonné est posé avant), sans fondu : la nuit noire commence
