@@ -178,10 +178,10 @@ namespace GreenHills
                 d.y = 0f;
                 if (d.magnitude > 0.5f || Quaternion.Angle(rb.rotation, rot) > 15f) //On replace
                 {
-                    Vector3 logique = new Vector3(pos.x, rb.position.y, pos.z);//On ne touche pas la hauteur pendant la protection.
+                    Vector3 cible = new Vector3(pos.x, rb.position.y, pos.z);//On ne touche pas la hauteur pendant la protection.
                     rb.velocity = Vector3.zero; rb.angularVelocity = Vector3.zero;
-                    rb.position = logique; rb.rotation = rot;
-                    vc.transform.SetPositionAndRotation(logique, rot);
+                    rb.position = cible; rb.rotation = rot;
+                    vc.transform.SetPositionAndRotation(cible, rot);
                 }
             }
         }
@@ -217,7 +217,7 @@ namespace GreenHills
         {
             __state = false;
             if (__instance == null || StartOfRound.Instance == null || !StartOfRound.Instance.inShipPhase) return;
-            if (StartOfRound.Instance.attachedVehicle == __instance) return; //C'est le sien de la navette
+            if (StartOfRound.Instance.attachedVehicle == __instance) return; //C'est le sien du vaisseau
             if (!GreenHillsCruiser.EstNotreEmplacement(__instance.transform.position)) return;
             StartOfRound.Instance.inShipPhase = false;
             __state = true;
@@ -276,10 +276,10 @@ namespace GreenHills
             // return at once.
             if (Prete || enCours) yield break;
             Texture source = null;
-            Terminal t = Object.FindObjectOfType<Terminal>();
-            if (t != null && t.buyableVehicles != null && t.buyableVehicles.Length > 0 &&
-                t.buyableVehicles[0].vehiclePrefab != null)
-                foreach (Renderer r in t.buyableVehicles[0].vehiclePrefab.GetComponentsInChildren<Renderer>(true))
+            Terminal terminal = Object.FindObjectOfType<Terminal>();
+            if (terminal != null && terminal.buyableVehicles != null && terminal.buyableVehicles.Length > 0 &&
+                terminal.buyableVehicles[0].vehiclePrefab != null)
+                foreach (Renderer r in terminal.buyableVehicles[0].vehiclePrefab.GetComponentsInChildren<Renderer>(true))
                 {
                     foreach (Material m in r.sharedMaterials)
                         if (m != null && m.name.StartsWith("TruckTexture") && m.HasProperty("_BaseColorMap") &&
@@ -297,21 +297,21 @@ namespace GreenHills
                 yield break;
             }
             enCours = true;
-            Texture2D t2;
+            Texture2D blanche;
             // Reading goes through the GPU and must stay on the main thread; the task only edits
             // the array.
-            Color32[] px = Lire(source, out t2); // GPU : thread principal
+            Color32[] px = Lire(source, out blanche); // GPU : thread principal
             Task tache = Task.Run(() => Blanchir(px)); // Calcul sans appels Unity de modification
             while (!tache.IsCompleted) yield return null;
             // On failure no texture is cached, and TextureBlanche redoes the work synchronously
             // when a vehicle is painted. Prete is still set, so nothing keeps waiting.
             if (tache.Exception == null)
             {
-                t2.SetPixels32(px);
+                blanche.SetPixels32(px);
                 // Rebuilds the mipmaps and drops the CPU copy; the texture can no longer be read
                 // back.
-                t2.Apply(true, true);
-                textures[source] = t2;
+                blanche.Apply(true, true);
+                textures[source] = blanche;
                 GreenHillsPlugin.Log.LogInfo("Peinture blanche du Cruiser préparée (en arrière-plan).");
             }
             else GreenHillsPlugin.Log.LogWarning("Peinture du Cruiser : " + tache.Exception.GetBaseException().Message);
@@ -323,7 +323,7 @@ namespace GreenHills
         {
             try
             {
-                int t = 0;
+                int blanches = 0;
                 foreach (Renderer r in vc.GetComponentsInChildren<Renderer>(true))
                 {
                     Material[] mats = r.sharedMaterials;
@@ -348,10 +348,10 @@ namespace GreenHills
                         change = true;
                     }
                     // sharedMaterials returns a copy of the array, so the edited array must be
-                    // assigned back. t counts renderers, not materials.
-                    if (change) { r.sharedMaterials = mats; t++; }
+                    // assigned back. blanches counts renderers, not materials.
+                    if (change) { r.sharedMaterials = mats; blanches++; }
                 }
-                GreenHillsPlugin.Log.LogInfo($"Cruiser de Green Hills peint en blanc ({t} pièces).");
+                GreenHillsPlugin.Log.LogInfo($"Cruiser de Green Hills peint en blanc ({blanches} pièces).");
             }
             catch (System.Exception e)
             {
@@ -399,23 +399,23 @@ namespace GreenHills
         private static void Blanchir(Color32[] px)
         {
             // Background means every channel is below 14.
-            bool Fond(Color32 fc) => Mathf.Max(fc.r, Mathf.Max(fc.g, fc.b)) < 14;
+            bool Fond(Color32 couleur) => Mathf.Max(couleur.r, Mathf.Max(couleur.g, couleur.b)) < 14;
             // Red means r exceeds the larger of g and b by at least 25 and is more than 2.2 times
             // it. For example, (200, 60, 40) is red and (100, 50, 50) is not.
-            bool Rouge(Color32 go) { int v = Mathf.Max(go.g, go.b); return go.r - v >= 25 && go.r > 2.2f * v; }
+            bool Rouge(Color32 couleur) { int v = Mathf.Max(couleur.g, couleur.b); return couleur.r - v >= 25 && couleur.r > 2.2f * v; }
             Color32 blanc = new Color32(236, 236, 232, 255);
-            bool B(int i) => px[i].r == blanc.r && px[i].g == blanc.g && px[i].b == blanc.b;
+            bool EstBlanc(int i) => px[i].r == blanc.r && px[i].g == blanc.g && px[i].b == blanc.b;
             // The stack needs no bounds check: a pixel is labelled when pushed, so each is pushed
             // at most once.
-            int[] etq = new int[px.Length]; // 0 non vu, -1 fond, >0 forme
+            int[] etiquette = new int[px.Length]; // 0 non vu, -1 fond, >0 forme
             // Entry 0 is a placeholder, so shape ids start at 1 and match the positive labels.
-            var rougesParFer = new List<int> { 0 }; var poidsFer = new List<int> { 0 };
+            var rougesParForme = new List<int> { 0 }; var poidsParForme = new List<int> { 0 };
             int[] pile = new int[px.Length];
             for (int i = 0; i < px.Length; i++)
             {
-                if (etq[i] != 0) continue;
-                if (Fond(px[i])) { etq[i] = -1; continue; }
-                int id = rougesParFer.Count, rouge = 0, poids = 0, p = 0; pile[p++] = i; etq[i] = id;
+                if (etiquette[i] != 0) continue;
+                if (Fond(px[i])) { etiquette[i] = -1; continue; }
+                int id = rougesParForme.Count, rouge = 0, poids = 0, p = 0; pile[p++] = i; etiquette[i] = id;
                 while (p > 0)
                 {
                     int cur = pile[--p]; poids++; if (Rouge(px[cur])) rouge++;
@@ -424,38 +424,37 @@ namespace GreenHills
                     {
                         int nx = x + (dir == 0 ? 1 : dir == 1 ? -1 : 0), ny = y + (dir == 2 ? 1 : dir == 3 ? -1 : 0);
                         if (nx < 0 || ny < 0 || nx >= N || ny >= N) continue;
-                        int j = ny * N + nx; if (etq[j] != 0) continue;
-                        if (Fond(px[j])) etq[j] = -1; else { etq[j] = id; pile[p++] = j; }
+                        int j = ny * N + nx; if (etiquette[j] != 0) continue;
+                        if (Fond(px[j])) etiquette[j] = -1; else { etiquette[j] = id; pile[p++] = j; }
                     }
                 }
-                rougesParFer.Add(rouge); poidsFer.Add(poids);
+                rougesParForme.Add(rouge); poidsParForme.Add(poids);
             }
             for (int i = 0; i < px.Length; i++)
             {
-                int e = etq[i];
+                int e = etiquette[i];
                 // A shape turns white when more than 35 % of its pixels are red, for example 351
                 // red out of 1000. Alpha is kept.
-                if ((e > 0 && rougesParFer[e] > poidsFer[e] * 0.35f) || Rouge(px[i]))
+                if ((e > 0 && rougesParForme[e] > poidsParForme[e] * 0.35f) || Rouge(px[i]))
                     px[i] = new Color32(blanc.r, blanc.g, blanc.b, px[i].a);
             }
             // Pixels de fond encadrés de blanc à l'horizontale et à la verticale.
-            for (int pass = 0; pass < 2; pass++)
-            for (int x = 1; x < N - 1; x++)
-                for (int y = 1; y < N - 1; y++)
+            for (int passe = 0; passe < 2; passe++)
+            for (int ligne = 1; ligne < N - 1; ligne++)
+                for (int colonne = 1; colonne < N - 1; colonne++)
                 {
-                    // Here x is the row and y the column, the reverse of the fill above. Pixels
-                    // filled earlier in a pass count as white for later ones, and the second pass
-                    // builds on the first.
-                    int i = x * N + y;
-                    if (etq[i] != -1) continue;
-                    int d = 0;
-                    for (int s = 1; s <= 12 && y + s < N; s++) if (B(i + s)) { d++; break; }
-                    for (int s = 1; s <= 12 && y - s >= 0; s++) if (B(i - s)) { d++; break; }
-                    for (int s = 1; s <= 12 && x + s < N; s++) if (B(i + s * N)) { d++; break; }
-                    for (int s = 1; s <= 12 && x - s >= 0; s++) if (B(i - s * N)) { d++; break; }
+                    // Pixels filled earlier in a pass count as white for later ones, and the second
+                    // pass builds on the first.
+                    int i = ligne * N + colonne;
+                    if (etiquette[i] != -1) continue;
+                    int cotes = 0;
+                    for (int s = 1; s <= 12 && colonne + s < N; s++) if (EstBlanc(i + s)) { cotes++; break; }
+                    for (int s = 1; s <= 12 && colonne - s >= 0; s++) if (EstBlanc(i - s)) { cotes++; break; }
+                    for (int s = 1; s <= 12 && ligne + s < N; s++) if (EstBlanc(i + s * N)) { cotes++; break; }
+                    for (int s = 1; s <= 12 && ligne - s >= 0; s++) if (EstBlanc(i - s * N)) { cotes++; break; }
                     // A dark hole up to 12 by 12 pixels, enclosed by white, closes in the first
                     // pass. Filled pixels keep their background label.
-                    if (d == 4) px[i] = new Color32(blanc.r, blanc.g, blanc.b, px[i].a);
+                    if (cotes == 4) px[i] = new Color32(blanc.r, blanc.g, blanc.b, px[i].a);
                 }
         }
     }

@@ -220,9 +220,9 @@ namespace GreenHills
             {
                 yield break;
             }
-            Vector3 fin0 = rb.position - pos;
-            fin0.y = 0f;
-            GreenHillsPlugin.Log.LogInfo("Cruiser de Green Hills : écart à son emplacement " + fin0.magnitude.ToString("0.0")
+            Vector3 ecartFinal = rb.position - pos;
+            ecartFinal.y = 0f;
+            GreenHillsPlugin.Log.LogInfo("Cruiser de Green Hills : écart à son emplacement " + ecartFinal.magnitude.ToString("0.0")
                 + " m, angle " + Quaternion.Angle(rb.rotation, rot).ToString("0") + "°.");
         }
 
@@ -498,16 +498,16 @@ namespace GreenHills
                     continue;
                 }
                 int c = rougesCpt.Count;
-                int r = 0; int n = 0, k = 0;
+                int rouge = 0; int poids = 0, k = 0;
                 pile[k++] = d;
                 etiquette[d] = c;
                 while (k > 0)
                 {
                     int i = pile[--k];
-                    n++;
+                    poids++;
                     if (Rouge(px[i]))
                     {
-                        r++;
+                        rouge++;
                     }
                     // Turning the index into coordinates assumes a square N × N image, which is
                     // what Lire returns.
@@ -534,7 +534,7 @@ namespace GreenHills
                         }
                     }
                 }
-                rougesCpt.Add(r); taille.Add(n);
+                rougesCpt.Add(rouge); taille.Add(poids);
             }
             // Une composante rouge à plus de 35 %, ou un pixel rouge, passe en blanc.
             for (int d = 0; d < px.Length; d++)
@@ -558,9 +558,9 @@ namespace GreenHills
             // from their edges inward. Edge rows and columns are skipped.
             for (int passe = 0; passe < 2; passe++)
             {
-                for (int ligne = 1; ligne < 2047; ligne++)
+                for (int ligne = 1; ligne < N - 1; ligne++)
                 {
-                    for (int colonne = 1; colonne < 2047; colonne++)
+                    for (int colonne = 1; colonne < N - 1; colonne++)
                     {
                         int p = ligne * N + colonne;
                         if (etiquette[p] != -1)
@@ -658,10 +658,9 @@ namespace GreenHills
                     {
                         continue;
                     }
-                    string nomCollider = touche.collider.name;
                     // The first hit that is under centreDome and not named "Dome…" wins. Later
                     // hits are ignored even when this one is not terrain.
-                    if (!nomCollider.StartsWith("Dome") && touche.collider.transform.IsChildOf(repere))
+                    if (!touche.collider.name.StartsWith("Dome") && touche.collider.transform.IsChildOf(repere))
                     {
                         sol = touche;
                         trouve = true;
