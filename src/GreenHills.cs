@@ -243,11 +243,11 @@ namespace GreenHills
             // only protection.
             if (portes.Count == 0 || ambiance.EstLaNuit()) return;
 
-            foreach (var enemi in RoundManager.Instance.SpawnedEnemies)
+            foreach (var ennemi in RoundManager.Instance.SpawnedEnemies)
             {
                 // Enemies flagged isOutside are skipped. Only indoor enemies open these doors.
-                if (enemi == null || enemi.isEnemyDead || enemi.isOutside) continue;
-                Vector3 pos = enemi.transform.position;
+                if (ennemi == null || ennemi.isEnemyDead || ennemi.isOutside) continue;
+                Vector3 pos = ennemi.transform.position;
                 foreach (var p in portes)
                 {
                     // Skips doors whose boolValue is already set, and doors still inside their 2 s

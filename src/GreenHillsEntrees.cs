@@ -116,7 +116,7 @@ namespace GreenHills
                 ? GameNetworkManager.Instance.localPlayerController : null;
             // Position before the teleport, compared afterwards; null when there is no local
             // player.
-            __state = joueur != null ? (Vector3?)joueur.transform.position : null;
+            __state = joueur != null ? joueur.transform.position : null;
         }
 
         [HarmonyPostfix] [HarmonyPatch("TeleportPlayer")]
@@ -131,7 +131,7 @@ namespace GreenHills
             __state = tour != null && tour.allPlayerScripts != null &&
                 playerObj >= 0 && playerObj < tour.allPlayerScripts.Length &&
                 tour.allPlayerScripts[playerObj] != null
-                ? (Vector3?)tour.allPlayerScripts[playerObj].transform.position : null;
+                ? tour.allPlayerScripts[playerObj].transform.position : null;
         }
 
         [HarmonyPostfix] [HarmonyPatch("TeleportPlayerClientRpc")]

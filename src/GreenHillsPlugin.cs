@@ -15,7 +15,8 @@ using UnityEngine.Rendering;
 namespace GreenHills;
 
 /// <summary>
-/// Changing the GUID breaks the Harmony id used in Awake and every user's saved config section.
+/// Changing the GUID renames every user's saved config file and no longer matches the Harmony id
+/// used in Awake.
 /// </summary>
 [BepInPlugin("ak.greenhills", "GreenHills", "0.51.0")]
 [BepInDependency("imabatby.lethallevelloader")]

@@ -51,7 +51,7 @@ public class GreenHillsPortes : MonoBehaviour
                 // du calcul des chemins.
                 var ambiance = GreenHillsAmbiance.Instance;
                 if (ambiance == null) return;
-                int n = 0;
+                int compte = 0;
                 foreach (var t in ambiance.transform.root.GetComponentsInChildren<Transform>(true))
                 {
                     // Only LOD1 directly under Corps under a Maison_ object is affected. Other
@@ -59,12 +59,12 @@ public class GreenHillsPortes : MonoBehaviour
                     if (t.name != "LOD1" || t.parent == null || t.parent.name != "Corps"
                         || t.parent.parent == null || !t.parent.parent.name.StartsWith("Maison_")) continue;
                     // Reuses an existing modifier, so repeated bakes do not stack components.
-                    var m = t.GetComponent<NavMeshModifier>() ?? t.gameObject.AddComponent<NavMeshModifier>();
-                    m.ignoreFromBuild = true;
-                    n++;
+                    var modificateur = t.GetComponent<NavMeshModifier>() ?? t.gameObject.AddComponent<NavMeshModifier>();
+                    modificateur.ignoreFromBuild = true;
+                    compte++;
                 }
                 GreenHillsPlugin.Log.LogInfo(
-                    $"[Portes] {n} maison(s) ouvertes aux monstres (coques simplifiées exclues du calcul des chemins).");
+                    $"[Portes] {compte} maison(s) ouvertes aux monstres (coques simplifiées exclues du calcul des chemins).");
             }
             catch (System.Exception e)
             {
@@ -83,16 +83,16 @@ public class GreenHillsPortes : MonoBehaviour
         prochainControle = Time.time + 0.2f;
         // With no cached doors there is nothing to test.
         if (portes.Count == 0 || ambiance.EstLaNuit()) return; // pas d'ouverture la nuit
-        foreach (var m in RoundManager.Instance.SpawnedEnemies)
+        foreach (var ennemi in RoundManager.Instance.SpawnedEnemies)
         {
-            if (m == null || m.isEnemyDead || m.isOutside) continue;
-            var pm = m.transform.position;
+            if (ennemi == null || ennemi.isEnemyDead || ennemi.isOutside) continue;
+            var pos = ennemi.transform.position;
             foreach (var p in portes)
             {
                 // Skips doors whose boolValue is already set, and doors still inside their 2 s
                 // cooldown.
                 if (p.ao == null || p.ao.boolValue || Time.time < p.attente) continue;
-                var dif = p.centre - pm;
+                var dif = p.centre - pos;
                 // The enemy must be within 1.6 m horizontally and 2.5 m vertically of the door
                 // centre. Squared distances avoid a square root, for example 1.2² + 1.0² = 2.44 <
                 // 2.56.
@@ -102,7 +102,7 @@ public class GreenHillsPortes : MonoBehaviour
                 p.attente = Time.time + 2f;
                 p.ao.TriggerAnimationNonPlayer();
                 GreenHillsPlugin.Log.LogInfo(
-                    $"[Portes] {m.enemyType?.enemyName ?? m.name} ouvre une porte de maison" +
+                    $"[Portes] {ennemi.enemyType?.enemyName ?? ennemi.name} ouvre une porte de maison" +
                     $" en ({p.centre.x:F0}, {p.centre.y:F0}, {p.centre.z:F0}).");
             }
         }

@@ -110,19 +110,19 @@ internal static class GreenHillsScrap
             var pos = point.transform.position + (point.spawnedItemsCopyPosition
                 ? Vector3.zero : Vector3.up * item.verticalOffset);
             var go = UnityEngine.Object.Instantiate(item.spawnPrefab, pos, Quaternion.identity);
-            var obj = go.GetComponent<GrabbableObject>();
-            obj.transform.rotation = Quaternion.Euler(obj.itemProperties.restingRotation);
-            obj.fallTime = 0f;
+            var objet = go.GetComponent<GrabbableObject>();
+            objet.transform.rotation = Quaternion.Euler(objet.itemProperties.restingRotation);
+            objet.fallTime = 0f;
             // Next excludes maxValue, so minValue == maxValue gives exactly minValue. The result
             // is truncated to an int after scaling.
             int valeur = (int)(rnd.Next(item.minValue, item.maxValue) * rm.scrapValueMultiplier);
-            obj.scrapValue = valeur;
+            objet.scrapValue = valeur;
             var net = go.GetComponent<NetworkObject>();
             net.Spawn();
             refs.Add(net);
             valeurs.Add(valeur);
             // Added to the list so the same house is not filled twice.
-            objetsMaisons.Add(obj);
+            objetsMaisons.Add(objet);
             ajoutes++;
         }
         return ajoutes;

@@ -29,7 +29,7 @@ public class GreenHillsTiroir : MonoBehaviour
             return;
         }
         var delta = position - dernier;
-        // Ignores sub-millimetre jitter, where the squared move is under 1e-8.
+        // Ignores jitter under 0.1 mm, where the squared move is under 1e-8.
         if (delta.sqrMagnitude < 1e-8f) return;
         dernier = position;
         var e = transform.lossyScale;
