@@ -146,12 +146,12 @@ namespace GreenHills
             yield return new WaitForSeconds(1);
             if (sortiesSecours == null) yield break;
 
-            var inactives = new System.Collections.Generic.List<string>();
+            var presentes = new System.Collections.Generic.List<string>();
             foreach (Transform z in sortiesSecours)
                 if (z.gameObject.activeInHierarchy)
-                    inactives.Add($"{z.name} ({z.position.x:0}, {z.position.y:0}, {z.position.z:0})");
+                    presentes.Add($"{z.name} ({z.position.x:0}, {z.position.y:0}, {z.position.z:0})");
             GreenHillsPlugin.Log.LogInfo(
-                $"[Sorties] {inactives.Count} présente(s) : " + string.Join(" ; ", inactives));
+                $"[Sorties] {presentes.Count} présente(s) : " + string.Join(" ; ", presentes));
 
             yield return AjouterSorties();
         }
@@ -195,15 +195,15 @@ namespace GreenHills
                 .Where(t => t != null && !t.gameObject.activeSelf)
                 .OrderBy(t => t.name, StringComparer.Ordinal).ToList();
             // The seed is 0 when StartOfRound is missing.
-            var random = new System.Random(
+            var hasard = new System.Random(
                 (StartOfRound.Instance != null ? StartOfRound.Instance.randomMapSeed : 0) + 4243);
             var ajoutees = new System.Collections.Generic.List<string>();
             for (int c = actives.Count; c < SortiesMini && libres.Count > 0; c++)
             {
-                Transform zone = libres[random.Next(libres.Count)];
+                Transform zone = libres[hasard.Next(libres.Count)];
                 libres.Remove(zone);
                 // Doors are drawn with replacement, so several slots may copy the same door.
-                EntranceTeleport vraie = vraies[random.Next(vraies.Count)];
+                EntranceTeleport vraie = vraies[hasard.Next(vraies.Count)];
                 zone.gameObject.SetActive(true);
                 // A failed slot is turned back off and not counted. It has already left 'libres',
                 // so it is not drawn again.
@@ -238,25 +238,25 @@ namespace GreenHills
         // Returns false if the slot or the door is unusable.
         bool CreerPoignee(Transform emplacement, EntranceTeleport vraie)
         {
-            var it = vraie.GetComponentInChildren<InteractTrigger>(true);
+            var source = vraie.GetComponentInChildren<InteractTrigger>(true);
             Transform fils = emplacement.Find("SpawnEntranceBTrigger");
-            if (it == null || fils == null) return false;
+            if (source == null || fils == null) return false;
             var poignee = new GameObject("PoigneeSortie")
             {
-                layer = it.gameObject.layer,
-                tag = it.gameObject.tag,
+                layer = source.gameObject.layer,
+                tag = source.gameObject.tag,
             };
             poignee.transform.SetParent(fils, false);
             // The trigger's offset from the real door is reused as the offset from 'fils'. The
             // handle therefore sits on the slot as the trigger sits on its door.
             poignee.transform.localPosition =
-                vraie.transform.InverseTransformPoint(it.transform.position);
+                vraie.transform.InverseTransformPoint(source.transform.position);
             poignee.transform.localRotation =
-                Quaternion.Inverse(vraie.transform.rotation) * it.transform.rotation;
+                Quaternion.Inverse(vraie.transform.rotation) * source.transform.rotation;
             // The trigger's world scale becomes the handle's local scale under 'fils'.
-            poignee.transform.localScale = it.transform.lossyScale;
+            poignee.transform.localScale = source.transform.lossyScale;
             // The real trigger's box collider, or a default box.
-            var colVraie = it.GetComponent<BoxCollider>();
+            var colVraie = source.GetComponent<BoxCollider>();
             var col = poignee.AddComponent<BoxCollider>();
             if (colVraie != null)
             {
@@ -280,7 +280,7 @@ namespace GreenHills
                 // Readonly and const fields cannot be set. Fields holding references end up
                 // pointing to the same objects as on the real trigger.
                 if (f.IsLiteral || f.IsInitOnly) continue;
-                f.SetValue(nouveau, f.GetValue(it));
+                f.SetValue(nouveau, f.GetValue(source));
             }
             // SortieUtilisee uses this map to tie a slot to its real door.
             poignees[emplacement] = vraie;
@@ -330,18 +330,18 @@ namespace GreenHills
             // Sun, fill and ambient lights follow the dusk's darkness.
             float plafond = GreenHillsPlugin.IntensiteSoleil != null
                 ? GreenHillsPlugin.IntensiteSoleil.Value : 6;
-            float portionSun = GreenHillsPlugin.PartRemplissage != null
+            float remplissageRéglé = GreenHillsPlugin.PartRemplissage != null
                 ? GreenHillsPlugin.PartRemplissage.Value : 0.45f;
-            float portionAmb = GreenHillsPlugin.LumiereAmbiante != null
+            float ambianteRéglée = GreenHillsPlugin.LumiereAmbiante != null
                 ? GreenHillsPlugin.LumiereAmbiante.Value : 0.4f;
             // With a ceiling of 6 and half darkness, the sun gets 3, the fill 3 × 0.45 = 1.35 and
             // each ambient light 3 × 0.4 = 1.2.
-            float local = plafond * (1 - sombreActuel);
+            float intSoleil = plafond * (1 - sombreActuel);
 
-            if (soleil != null) soleil.intensity = local;
-            if (remplissage != null) remplissage.intensity = local * portionSun;
+            if (soleil != null) soleil.intensity = intSoleil;
+            if (remplissage != null) remplissage.intensity = intSoleil * remplissageRéglé;
             foreach (var l in ambiances)
-                if (l != null) l.intensity = local * portionAmb;
+                if (l != null) l.intensity = intSoleil * ambianteRéglée;
             var tod = TimeOfDay.Instance;
             // Set every frame while inside. Leaving clears it in AppliquerDedans.
             if (tod != null) tod.insideLighting = true;
@@ -439,52 +439,52 @@ namespace GreenHills
             float coucher = DureeCoucher();
             float ampleur = coucher + DureeEtoiles;
             // temps is the blend expressed in seconds. With coucher 15 (ampleur 24), t = 0.5 gives
-            // 12 s, iris 0.8 and galaxies 0. t = 0.75 gives 18 s, iris 1 and galaxies 3/9 ≈ 0.33.
+            // 12 s, sombre 0.8 and etoiles 0. t = 0.75 gives 18 s, sombre 1 and etoiles 3/9 ≈ 0.33.
             float temps = t * ampleur;
             // With no dusk fade, any t above 0 means full darkness.
-            float iris = coucher > 0.01f ? Mathf.Clamp01(temps / coucher)
+            float sombre = coucher > 0.01f ? Mathf.Clamp01(temps / coucher)
                 : t > 0 ? 1f : 0f;
-            float galaxies = Mathf.Clamp01((temps - coucher) / DureeEtoiles);
-            sombreActuel = iris;
+            float etoiles = Mathf.Clamp01((temps - coucher) / DureeEtoiles);
+            sombreActuel = sombre;
             // The sun and fills stay on only while inside and before full darkness. Past that
             // point, only the stars and lamps light the valley.
-            bool eclairageBien = dedansPrecedent && iris < 0.999f;
-            if (soleil != null) soleil.enabled = eclairageBien;
-            if (remplissage != null) remplissage.enabled = eclairageBien;
+            bool allume = dedansPrecedent && sombre < 0.999f;
+            if (soleil != null) soleil.enabled = allume;
+            if (remplissage != null) remplissage.enabled = allume;
             foreach (var l in ambiances)
-                if (l != null) l.enabled = eclairageBien;
+                if (l != null) l.enabled = allume;
 
             // Both sky materials are copies made in Awake, so SetColor here leaves the project's
             // materials unchanged.
             if (dome != null && jourInst != null && nuitInst != null)
             {
                 // One material at a time: the day sky dims, then the starry sky brightens.
-                bool entierementNuit = iris >= 0.999f;
+                bool entierementNuit = sombre >= 0.999f;
                 var cible = entierementNuit ? nuitInst : jourInst;
-                cible.SetColor("_UnlitColor", Color.white * (entierementNuit ? galaxies : 1 - iris));
+                cible.SetColor("_UnlitColor", Color.white * (entierementNuit ? etoiles : 1 - sombre));
                 if (dome.sharedMaterial != cible) dome.sharedMaterial = cible;
             }
             if (nuagesInst != null)
             {
-                bool afficher = iris < 0.999f;
+                bool afficher = sombre < 0.999f;
                 // The alpha stays 1, and the clouds are hidden outright once darkness is full.
                 nuagesInst.SetColor("_UnlitColor",
-                    new Color(1 - iris, 1 - iris, 1 - iris, 1));
+                    new Color(1 - sombre, 1 - sombre, 1 - sombre, 1));
                 foreach (var r in rendusNuages)
                     if (r != null && r.enabled != afficher) r.enabled = afficher;
             }
-            float phares = GreenHillsPlugin.IntensiteLampadaires != null
+            float intensite = GreenHillsPlugin.IntensiteLampadaires != null
                 ? GreenHillsPlugin.IntensiteLampadaires.Value : 1;
             for (int i = 0; i < lumieresLampadaires.Length; i++)
             {
                 if (lumieresLampadaires[i] == null) continue;
                 // Lamps turn on only once the stars begin, and only while inside.
                 lumieresLampadaires[i].enabled =
-                    dedansPrecedent && galaxies > 0.001f;
+                    dedansPrecedent && etoiles > 0.001f;
                 // intensitesLampadaires holds each lamp's intensity as read in Awake, index for
                 // index with lumieresLampadaires, so repeated fades never compound.
                 lumieresLampadaires[i].intensity =
-                    intensitesLampadaires[i] * phares * galaxies;
+                    intensitesLampadaires[i] * intensite * etoiles;
             }
         }
 
@@ -525,20 +525,20 @@ namespace GreenHills
             float temps = tod.normalizedTimeOfDay * duree / echelle;
             float largeur = LargeurNuit();
             float debut = 0;
-            var debuts = new System.Collections.Generic.List<float>();
+            var fins = new System.Collections.Generic.List<float>();
             foreach (string brut in heures.Split(';'))
             {
                 if (!float.TryParse(brut.Trim().Replace(',', '.'),
                     NumberStyles.Float, CultureInfo.InvariantCulture, out float heure)) continue;
                 // Each entry is the time at which that night ends, in the same units as 'temps':
                 // its start plus LargeurNuit.
-                debuts.Add((heure - 6)
+                fins.Add((heure - 6)
                     / Mathf.Max(1, tod.numberOfHours) * duree / echelle + largeur);
             }
             // Sorting leaves 'debut' at the latest night end already passed, whatever order the
             // hours were written in.
-            debuts.Sort();
-            foreach (float d in debuts)
+            fins.Sort();
+            foreach (float d in fins)
                 if (temps >= d) { periode++; debut = d; }
             ecoule = temps - debut;
             return true;
@@ -561,13 +561,13 @@ namespace GreenHills
             {
                 var c = nuages.GetChild(i);
                 Vector3 dir = c.position - pos;
-                float flat = new Vector2(dir.x, dir.z).magnitude;
+                float horizontale = new Vector2(dir.x, dir.z).magnitude;
                 // Clouds almost straight above or below are skipped, since LookRotation with
                 // Vector3.up has no stable result there.
-                if (flat < 0.5f) continue;
+                if (horizontale < 0.5f) continue;
                 // 1.732 ≈ tan 60°. At 100 of horizontal distance, the height is clamped to ±173.2,
                 // which caps the tilt at 60°.
-                float amplitude = flat * 1.732f;
+                float amplitude = horizontale * 1.732f;
                 dir.y = Mathf.Clamp(dir.y, -amplitude, amplitude);
                 c.rotation = Quaternion.LookRotation(dir, Vector3.up);
             }
@@ -584,7 +584,7 @@ namespace GreenHills
             float visibilite = GreenHillsPlugin.VisibiliteSorties != null
                 ? GreenHillsPlugin.VisibiliteSorties.Value : 60;
             // Squared so it compares with sqrMagnitude: 60 gives 3600.
-            float detecter = visibilite * visibilite;
+            float portee2 = visibilite * visibilite;
             float devant = GreenHillsPlugin.VisibiliteSortiesFace != null
                 ? GreenHillsPlugin.VisibiliteSortiesFace.Value : 250;
             float hauteurMax = GreenHillsPlugin.HauteurMaxSorties != null
@@ -594,9 +594,9 @@ namespace GreenHills
                 if (zone == null || !zone.gameObject.activeInHierarchy) continue;
                 var rel = cam.position - zone.position;
                 // Only the camera's height above the exit is limited. Any height below it passes.
-                bool proche = rel.y < hauteurMax
+                bool deFace = rel.y < hauteurMax
                     && new Vector2(rel.x, rel.z).sqrMagnitude < devant * devant;
-                bool afficher = !limiter || rel.sqrMagnitude < detecter || proche;
+                bool afficher = !limiter || rel.sqrMagnitude < portee2 || deFace;
                 foreach (var r in rendus)
                     if (r != null && r.enabled != afficher) r.enabled = afficher;
                 foreach (var l in lumieres)
@@ -610,22 +610,22 @@ namespace GreenHills
         // per door.
         internal void SortieUtilisee(EntranceTeleport e, Vector3? avant)
         {
-            if (dernierPassage.TryGetValue(e, out float il) && Time.time - il < 3) return;
+            if (dernierPassage.TryGetValue(e, out float dernier) && Time.time - dernier < 3) return;
             Transform proche = null;
             float d = avant.HasValue ? 10f : 6f;
-            Vector3 ref_ = avant ?? e.transform.position;
+            Vector3 reference = avant ?? e.transform.position;
             foreach (var (zone, _, _) in sorties)
             {
                 if (zone == null || !zone.gameObject.activeSelf) continue;
                 // A slot with a handle matches only its own real door. A slot without one matches
                 // a door standing within 6 m of it.
-                bool c = poignees.TryGetValue(zone, out var poignee)
-                    ? poignee == e
+                bool correspond = poignees.TryGetValue(zone, out var porte)
+                    ? porte == e
                     : Vector3.Distance(zone.position, e.transform.position) < 6f;
-                if (!c) continue;
-                // Among the matching slots, the one nearest 'ref_' wins, and only if it is closer
+                if (!correspond) continue;
+                // Among the matching slots, the one nearest 'reference' wins, and only if it is closer
                 // than the starting limit.
-                float dd = Vector3.Distance(zone.position, ref_);
+                float dd = Vector3.Distance(zone.position, reference);
                 if (dd < d) { d = dd; proche = zone; }
             }
             if (proche == null) return;
@@ -633,19 +633,19 @@ namespace GreenHills
             dernierPassage[e] = Time.time;
             // Ordinal name order keeps the list, and so the seeded draw, independent of hierarchy
             // order and culture.
-            var candidates = sorties.Select(x => x.zone)
+            var libres = sorties.Select(x => x.zone)
                 .Where(t => t != null && t != proche && !t.gameObject.activeSelf)
                 .OrderBy(t => t.name, StringComparer.Ordinal).ToList();
-            if (candidates.Count == 0)
+            if (libres.Count == 0)
             {
                 GreenHillsPlugin.Log.LogInfo(
                     $"[Sorties] {proche.name} utilisée : aucun emplacement libre, elle reste.");
                 return;
             }
-            int seed = StartOfRound.Instance != null ? StartOfRound.Instance.randomMapSeed : 0;
+            int graine = StartOfRound.Instance != null ? StartOfRound.Instance.randomMapSeed : 0;
             // Folding deplacements into the seed gives each move its own draw. The same seed, move
             // count and candidates always pick the same slot.
-            var autre = candidates[new System.Random(seed + 7919 * (deplacements + 1)).Next(candidates.Count)];
+            var autre = libres[new System.Random(graine + 7919 * (deplacements + 1)).Next(libres.Count)];
             deplacements++;
 
             // Every slot is a direct child of sortiesSecours, so swapping local position and
@@ -727,15 +727,15 @@ namespace GreenHills
                 // The world rotation is set, so the initial directions do not depend on this
                 // object's orientation.
                 go.transform.rotation = Quaternion.Euler(rotation);
-                var data = go.AddHDLight(HDLightTypeAndShape.DirectionalLight);
+                var hd = go.AddHDLight(HDLightTypeAndShape.Directional);
                 // Shadows, volumetrics and sky interaction are off, so these fills only add light.
-                data.EnableShadows(false);
-                data.affectsVolumetric = false;
-                data.interactsWithSky = false;
-                var light = go.GetComponent<Light>();
+                hd.EnableShadows(false);
+                hd.affectsVolumetric = false;
+                hd.interactsWithSky = false;
+                var l = go.GetComponent<Light>();
                 // The intensity is then set every frame by LateUpdate.
-                light.intensity = 1f;
-                ambiances.Add(light);
+                l.intensity = 1f;
+                ambiances.Add(l);
             }
         }
 
@@ -846,10 +846,10 @@ namespace GreenHills
             if (local == null) return false;
             if (local.isPlayerDead)
             {
-                var soi = local.spectatedPlayerScript;
+                var observe = local.spectatedPlayerScript;
                 // A dead player counts as inside only through a living spectated player.
                 // 'joueurSuivi' stays null, so PlafondDoux and Detecteur do nothing.
-                return soi != null && !soi.isPlayerDead && soi.isInsideFactory;
+                return observe != null && !observe.isPlayerDead && observe.isInsideFactory;
             }
             joueurSuivi = local;
             return local.isInsideFactory;

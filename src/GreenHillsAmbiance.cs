@@ -50,8 +50,8 @@ namespace GreenHills
         private Material jourInst, nuitInst, nuagesInst;
         private float nuitT = -1f;   // fraction de nuit actuellement affichée
         private Renderer[] rendusNuages = new Renderer[0];
-        private readonly List<(Transform, Renderer[], Light[])> sorties =
-            new List<(Transform, Renderer[], Light[])>();
+        private readonly List<(Transform zone, Renderer[] rendus, Light[] lumieres)> sorties =
+            new List<(Transform zone, Renderer[] rendus, Light[] lumieres)>();
         private Light[] lumieresLampadaires = new Light[0];
         private float[] intensitesLampadaires = new float[0];
         internal readonly Dictionary<Transform, EntranceTeleport> poignees =
@@ -124,7 +124,7 @@ namespace GreenHills
                             v.GetComponentsInChildren<Light>(true)));
                 }
 
-            // Starts in the outside state: all lights off, weather and sound untouched.
+            // Starts in the outside state: all lights off, weather and sound restored.
             AppliquerDedans(false);
             AppliquerFondu(0f);
         }
@@ -147,8 +147,8 @@ namespace GreenHills
         // Complète les sorties de secours actives jusqu'à SortiesMini, chacune reliée à une porte de la lune.
         IEnumerator AjouterSorties()
         {
-            List<Transform> actives = sorties.Where(x => x.Item1 != null && x.Item1.gameObject.activeSelf)
-                .Select(x => x.Item1).ToList();
+            List<Transform> actives = sorties.Where(x => x.zone != null && x.zone.gameObject.activeSelf)
+                .Select(x => x.zone).ToList();
             if (actives.Count >= SortiesMini) yield break;
 
             // On attend que les portes de la lune soient présentes.
@@ -173,7 +173,7 @@ namespace GreenHills
                 yield break;
             }
 
-            List<Transform> libres = sorties.Select(x => x.Item1)
+            List<Transform> libres = sorties.Select(x => x.zone)
                 .Where(t => t != null && !t.gameObject.activeSelf).OrderBy(t => t.name, StringComparer.Ordinal)
                 .ToList();
             System.Random hasard = new System.Random(
@@ -183,12 +183,12 @@ namespace GreenHills
             {
                 Transform t = libres[hasard.Next(libres.Count)];
                 libres.Remove(t);
-                EntranceTeleport v = vraies[hasard.Next(vraies.Count)];
+                EntranceTeleport vraie = vraies[hasard.Next(vraies.Count)];
                 t.gameObject.SetActive(true);
                 // A slot whose handle cannot be built is turned off again, and that pass is not
                 // counted.
-                if (!CreerPoignee(t, v)) { t.gameObject.SetActive(false); n--; continue; }
-                journal.Add(t.name + " -> sortie n°" + v.entranceId);
+                if (!CreerPoignee(t, vraie)) { t.gameObject.SetActive(false); n--; continue; }
+                journal.Add(t.name + " -> sortie n°" + vraie.entranceId);
             }
             if (journal.Count > 0)
                 GreenHillsPlugin.Log.LogInfo("[Sorties] " + journal.Count + " ajoutée(s) pour en avoir "
@@ -198,35 +198,35 @@ namespace GreenHills
         internal bool EstDansLeDome(Vector3 p)
         {
             if (centreDome == null) return false;
-            Vector3 l = centreDome.InverseTransformPoint(p);
+            Vector3 local = centreDome.InverseTransformPoint(p);
             // A cylinder 50 units wider than the walls, from -200 to 800 in height, in the
             // centreDome frame.
-            return new Vector2(l.x, l.z).magnitude < rayonDome + 50f && l.y > -200f && l.y < 800f;
+            return new Vector2(local.x, local.z).magnitude < rayonDome + 50f && local.y > -200f && local.y < 800f;
         }
 
         // La poignée de la sortie vraie est rejouée sur l'emplacement : même trigger, entrance réassignée.
         bool CreerPoignee(Transform emplacement, EntranceTeleport vraie)
         {
-            InteractTrigger s = vraie.GetComponentInChildren<InteractTrigger>(true);
+            InteractTrigger source = vraie.GetComponentInChildren<InteractTrigger>(true);
             Transform spawn = emplacement.Find("SpawnEntranceBTrigger");
-            if (s == null || spawn == null) return false;
-            GameObject go = new GameObject("PoigneeSortie") { layer = s.gameObject.layer, tag = s.gameObject.tag };
+            if (source == null || spawn == null) return false;
+            GameObject go = new GameObject("PoigneeSortie") { layer = source.gameObject.layer, tag = source.gameObject.tag };
             go.transform.SetParent(spawn, false);
             // The trigger's offset from the real door is reproduced under the slot's spawn point.
-            go.transform.localPosition = vraie.transform.InverseTransformPoint(s.transform.position);
-            go.transform.localRotation = Quaternion.Inverse(vraie.transform.rotation) * s.transform.rotation;
-            go.transform.localScale = s.transform.lossyScale;
-            BoxCollider box = s.GetComponent<BoxCollider>();
-            BoxCollider bn = go.AddComponent<BoxCollider>();
-            if (box != null) { bn.center = box.center; bn.size = box.size; bn.isTrigger = box.isTrigger; }
-            else { bn.size = new Vector3(1.2f, 2.4f, 1.2f); bn.center = Vector3.up * 1.2f; bn.isTrigger = true; }
-            InteractTrigger n = go.AddComponent<InteractTrigger>();
+            go.transform.localPosition = vraie.transform.InverseTransformPoint(source.transform.position);
+            go.transform.localRotation = Quaternion.Inverse(vraie.transform.rotation) * source.transform.rotation;
+            go.transform.localScale = source.transform.lossyScale;
+            BoxCollider colVraie = source.GetComponent<BoxCollider>();
+            BoxCollider col = go.AddComponent<BoxCollider>();
+            if (colVraie != null) { col.center = colVraie.center; col.size = colVraie.size; col.isTrigger = colVraie.isTrigger; }
+            else { col.size = new Vector3(1.2f, 2.4f, 1.2f); col.center = Vector3.up * 1.2f; col.isTrigger = true; }
+            InteractTrigger nouveau = go.AddComponent<InteractTrigger>();
             // Copies every declared, writable instance field, private ones included; inherited
             // fields are not copied, and reference-type fields end up shared with the source
             // trigger.
             foreach (FieldInfo f in typeof(InteractTrigger).GetFields(BindingFlags.Instance | BindingFlags.Public |
                      BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                if (!f.IsLiteral && !f.IsInitOnly) f.SetValue(n, f.GetValue(s));
+                if (!f.IsLiteral && !f.IsInitOnly) f.SetValue(nouveau, f.GetValue(source));
             // SortieUtilisee uses this map to match a used door to its slot.
             poignees[emplacement] = vraie;
             return true;
@@ -267,32 +267,31 @@ namespace GreenHills
             nuitPrecedente = EstLaNuit();
 
             // Au coucher, fondu complet ; au lever, au plus DureeLever secondes.
-            float duree = DureeCoucher() + 9f;
+            float total = DureeCoucher() + DureeEtoiles;
             float cible = nuitPrecedente ? 1f : 0f;
-            float durée = nuitPrecedente ? duree : Mathf.Min(duree, DureeLever);
+            float duree = nuitPrecedente ? total : Mathf.Min(total, DureeLever);
             if (GreenHillsAnimations.Rouge)
             {
                 int segment = GreenHillsAnimations.SegmentClignotement;
                 // A new blink segment sets nuitT to -1 so the next AppliquerFondu is not skipped
                 // as unchanged and puts the sky material back after Rougir swapped it.
                 if (segment != segmentPrecedent) { segmentPrecedent = segment; nuitT = -1f; }
-                bool coulé = GreenHillsAnimations.RougeVisible;
-                if (!coulé) Restaurer();
+                bool rougeVisible = GreenHillsAnimations.RougeVisible;
+                if (!rougeVisible) Restaurer();
                 // While red is shown the fade is held at full day so the red tint is lit; in the
                 // off phases the sky follows PriseLaNuit.
-                AppliquerFondu(coulé ? 0f : (GreenHillsAnimations.PriseLaNuit ? 1f : 0f));
+                AppliquerFondu(rougeVisible ? 0f : (GreenHillsAnimations.PriseLaNuit ? 1f : 0f));
             }
             else
             {
-                float t = duree <= 0.01f ? cible : Mathf.MoveTowards(nuitT, cible, Time.deltaTime / durée);
+                float t = duree <= 0.01f ? cible : Mathf.MoveTowards(nuitT, cible, Time.deltaTime / duree);
                 // Fin de l'alerte : couleurs d'origine reposées et fondu réappliqué en entier.
                 if (segmentPrecedent != -2) { segmentPrecedent = -2; Restaurer(); nuitT = -1f; }
                 AppliquerFondu(t);
             }
 
-            float f = 1f - sombreActuel;
             float soleilRéglé = GreenHillsPlugin.IntensiteSoleil != null ? GreenHillsPlugin.IntensiteSoleil.Value : 6f;
-            float intSoleil = soleilRéglé * f;
+            float intSoleil = soleilRéglé * (1f - sombreActuel);
             float remplissageRéglé = GreenHillsPlugin.PartRemplissage != null ? GreenHillsPlugin.PartRemplissage.Value : 0.45f;
             float ambianteRéglée = GreenHillsPlugin.LumiereAmbiante != null ? GreenHillsPlugin.LumiereAmbiante.Value : 0.4f;
 
@@ -438,37 +437,37 @@ namespace GreenHills
                 float decale = (h / 20000u % 1000u) / 1000f * cadence;
                 float x = t + decale;
                 int passe = Mathf.FloorToInt(x / cadence);
-                uint d = Melange((uint)i, (uint)passe);
-                float part = 6f + (d % 91u) / 10f; // 6 à 15 s
-                float tiret = (d / 91u % 1000u) / 1000f * (cadence - part);
-                float px = x - passe * cadence - tiret;
-                int passeActuelle = Mathf.FloorToInt((naissance + decale) / cadence);
+                uint tirage = Melange((uint)i, (uint)passe);
+                float part = 6f + (tirage % 91u) / 10f; // 6 à 15 s
+                float retard = (tirage / 91u % 1000u) / 1000f * (cadence - part);
+                float px = x - passe * cadence - retard;
+                int passeNaissance = Mathf.FloorToInt((naissance + decale) / cadence);
                 // An event counts only if it started after the wild clouds began, so none appears
                 // already half done at the start.
                 bool venu = px >= 0f && px < part
-                    && (passe > passeActuelle || passe * cadence + tiret >= naissance + decale);
+                    && (passe > passeNaissance || passe * cadence + retard >= naissance + decale);
                 // Six steps per event; with part 9 s and px 4.6 s, cran is floor(3.07) / 6 = 0.5,
                 // a half turn.
                 float cran = venu ? Mathf.Floor(px / part * 6f) / 6f : 0f;
-                Transform t2 = nuages.GetChild(i);
+                Transform nuage = nuages.GetChild(i);
                 Vector3 o = basesNuages[i];
                 if (figure == 0)
                 {
                     if (!venu || avantOrientation) continue;
-                    t2.rotation = t2.rotation * Quaternion.Euler(0f, 0f, cran * 360f * ((d & 1u) == 0u ? 1f : -1f));
+                    nuage.rotation = nuage.rotation * Quaternion.Euler(0f, 0f, cran * 360f * ((tirage & 1u) == 0u ? 1f : -1f));
                 }
                 else if (figure == 1)
                 {
                     if (!venu || avantOrientation) continue;
-                    t2.rotation = t2.rotation * Quaternion.Euler(0f, 0f, 180f);
+                    nuage.rotation = nuage.rotation * Quaternion.Euler(0f, 0f, 180f);
                 }
                 else if (avantOrientation)
                 {
-                    bool revenu = px >= part && (passe > passeActuelle || passe * cadence + tiret >= naissance + decale);
+                    bool revenu = px >= part && (passe > passeNaissance || passe * cadence + retard >= naissance + decale);
                     // The slide keeps growing with each cycle since the start, 40° per cycle, plus
                     // the current step.
-                    float pente = passe - passeActuelle + (venu ? cran : revenu ? 1f : 0f);
-                    t2.localPosition = Quaternion.Euler(0f, pente * 40f * ((d & 2u) == 0u ? 1f : -1f), 0f) * o;
+                    float pente = passe - passeNaissance + (venu ? cran : revenu ? 1f : 0f);
+                    nuage.localPosition = Quaternion.Euler(0f, pente * 40f * ((tirage & 2u) == 0u ? 1f : -1f), 0f) * o;
                 }
             }
         }
@@ -525,20 +524,20 @@ namespace GreenHills
             // Un lampadaire tiré au sort par créneau de 2.5 s vacille, les autres restent rouges.
             float intensite = GreenHillsPlugin.IntensiteLampadaires != null
                 ? GreenHillsPlugin.IntensiteLampadaires.Value : 1f;
-            float tJeu0 = TempsJeu();
-            int creneau0 = Mathf.FloorToInt(tJeu0 / CreneauLampadaire);
-            int allume = lumieresLampadaires.Length > 0
-                ? (int)((uint)(creneau0 * 2654435761L) % (uint)lumieresLampadaires.Length) : -1;
-            float pos = tJeu0 - creneau0 * CreneauLampadaire;
+            float tJeu = TempsJeu();
+            int creneau = Mathf.FloorToInt(tJeu / CreneauLampadaire);
+            int vacillant = lumieresLampadaires.Length > 0
+                ? (int)((uint)(creneau * 2654435761L) % (uint)lumieresLampadaires.Length) : -1;
+            float pos = tJeu - creneau * CreneauLampadaire;
             // Vacillement only covers the first 0.6 s of each 2.5 s slot; after that the chosen
             // lamp stays lit.
-            bool rouge = pos < 0.6f && Vacillement(pos, creneau0);
+            bool eteint = pos < 0.6f && Vacillement(pos, creneau);
             for (int i = 0; i < lumieresLampadaires.Length; i++)
             {
                 Light lumiere = lumieresLampadaires[i];
                 if (lumiere == null) continue;
                 Memoriser(lumiere);
-                lumiere.enabled = !(i == allume && rouge);
+                lumiere.enabled = !(i == vacillant && eteint);
                 lumiere.useColorTemperature = false;
                 lumiere.color = RougeLumiere;
                 // Reset from the stored base each frame, so in red the lamps shine at full set
@@ -581,7 +580,7 @@ namespace GreenHills
             float vitesse = td.globalTimeSpeedMultiplier;
             float largeurNuit = LargeurNuit() * vitesse / longueur;
             // The window counts as dark only after the whole fade, sunset plus stars.
-            float debutDeNuit = (DureeCoucher() + 9f) * vitesse / longueur;
+            float debutDeNuit = (DureeCoucher() + DureeEtoiles) * vitesse / longueur;
             float temps = td.normalizedTimeOfDay;
             int n = 0;
             foreach (float heure in GreenHillsReglages.Heures)
@@ -596,7 +595,7 @@ namespace GreenHills
 
         static float LargeurNuit()
         {
-            return GreenHillsReglages.DureeNuit + DureeCoucher() + 9f;
+            return GreenHillsReglages.DureeNuit + DureeCoucher() + DureeEtoiles;
         }
 
         static float DureeCoucher()
@@ -715,7 +714,7 @@ namespace GreenHills
             if (td == null || td.effects == null) return;
             if (couper) { td.DisableAllWeather(false); return; }
             // Only the current weather effect is turned back on; -1 means none.
-            if ((int)td.currentLevelWeather != -1 && (int)td.currentLevelWeather < td.effects.Length)
+            if (td.currentLevelWeather != LevelWeatherType.None && (int)td.currentLevelWeather < td.effects.Length)
                 td.effects[(int)td.currentLevelWeather].effectEnabled = true;
         }
 
@@ -844,16 +843,16 @@ namespace GreenHills
             float hauteurMax = GreenHillsPlugin.HauteurMaxSorties != null ? GreenHillsPlugin.HauteurMaxSorties.Value : 40f;
             foreach (var s in sorties)
             {
-                Transform t = s.Item1;
+                Transform t = s.zone;
                 if (t == null || !t.gameObject.activeInHierarchy) continue;
                 Vector3 d = cam.position - t.position;
                 // d.y is the camera's height above the exit, so deFace needs the camera no more
                 // than hauteurMax above it.
                 bool deFace = d.y < hauteurMax && new Vector2(d.x, d.z).sqrMagnitude < face * face;
                 bool visible = !limiter || d.sqrMagnitude < portee2 || deFace;
-                foreach (Renderer r in s.Item2)
+                foreach (Renderer r in s.rendus)
                     if (r != null && r.enabled != visible) r.enabled = visible;
-                foreach (Light l in s.Item3)
+                foreach (Light l in s.lumieres)
                     if (l != null && l.enabled != visible) l.enabled = visible;
             }
         }
@@ -867,24 +866,24 @@ namespace GreenHills
             if (dernierPassage.TryGetValue(e, out dernier) && Time.time - dernier < 3f) return;
             Transform proche = null;
             // The search radius is 10 units when a position before the use is given, 6 otherwise.
-            float d = avant.HasValue ? AttenteNuagesFous : 6f;
-            Vector3 o = avant ?? e.transform.position;
+            float d = avant.HasValue ? 10f : 6f;
+            Vector3 reference = avant ?? e.transform.position;
             foreach (var s in sorties)
             {
-                Transform t2 = s.Item1;
-                if (t2 == null || !t2.gameObject.activeSelf) continue;
+                Transform zone = s.zone;
+                if (zone == null || !zone.gameObject.activeSelf) continue;
                 EntranceTeleport porte;
                 // Slots with an added handle match by door; original slots match when within 6
                 // units of the door.
-                bool vue = poignees.TryGetValue(t2, out porte) ? porte == e
-                    : Vector3.Distance(t2.position, e.transform.position) < 6f;
-                if (!vue) continue;
-                float dd = Vector3.Distance(t2.position, o);
-                if (dd < d) { d = dd; proche = t2; }
+                bool correspond = poignees.TryGetValue(zone, out porte) ? porte == e
+                    : Vector3.Distance(zone.position, e.transform.position) < 6f;
+                if (!correspond) continue;
+                float dd = Vector3.Distance(zone.position, reference);
+                if (dd < d) { d = dd; proche = zone; }
             }
             if (proche == null) return;
             dernierPassage[e] = Time.time;
-            List<Transform> libres = sorties.Select(x => x.Item1)
+            List<Transform> libres = sorties.Select(x => x.zone)
                 .Where(t => t != null && t != proche && !t.gameObject.activeSelf)
                 .OrderBy(t => t.name, StringComparer.Ordinal).ToList();
             if (libres.Count == 0)
@@ -934,7 +933,7 @@ namespace GreenHills
         {
             Camera cam = StartOfRound.Instance != null ? StartOfRound.Instance.activeCamera : Camera.main;
             HDAdditionalCameraData hd = cam != null ? cam.GetComponent<HDAdditionalCameraData>() : null;
-            int masque = hd != null ? (int)hd.volumeLayerMask : (int)1;
+            int masque = hd != null ? (int)hd.volumeLayerMask : 1;
             // The first layer in the camera's volume mask, so that camera sees the global volume;
             // without camera data the mask 1 gives layer 0.
             for (int i = 0; i < 32; i++) if ((masque & (1 << i)) != 0) return i;
@@ -961,22 +960,22 @@ namespace GreenHills
             if (Physics.Raycast(joueur.transform.position + Vector3.up * 0.5f, Vector3.down, 6.5f,
                     StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
                 return;
-            Vector3 l = centreDome.InverseTransformPoint(joueur.transform.position);
-            float r = new Vector2(l.x, l.z).magnitude;
-            float yMax = float.MaxValue;
-            if (l.y > hauteurMur - margeDouce)
+            Vector3 local = centreDome.InverseTransformPoint(joueur.transform.position);
+            float r = new Vector2(local.x, local.z).magnitude;
+            float distance = float.MaxValue;
+            if (local.y > hauteurMur - margeDouce)
             {
                 float t = Mathf.Clamp01(r / rayonDome);
                 // Ceiling height is the wall plus an elliptic cap: 380 at the centre with the
-                // defaults, 260 at the wall. A player at 370 in the centre gets yMax 10, push 0.6,
+                // defaults, 260 at the wall. A player at 370 in the centre gets distance 10, push 0.6,
                 // force 36 down.
-                yMax = hauteurMur + hauteurCalotte * Mathf.Sqrt(Mathf.Max(0f, 1f - t * t)) - l.y;
+                distance = hauteurMur + hauteurCalotte * Mathf.Sqrt(Mathf.Max(0f, 1f - t * t)) - local.y;
             }
-            Vector3 push = Vector3.zero;
-            // At or above the ceiling, yMax is negative and the push is capped at 1.
-            if (yMax < margeDouce) push += Vector3.down * (1f - Mathf.Clamp01(yMax / margeDouce));
-            if (push == Vector3.zero) return;
-            joueur.externalForces += centreDome.TransformDirection(push) * forceDouce;
+            Vector3 poussee = Vector3.zero;
+            // At or above the ceiling, distance is negative and the push is capped at 1.
+            if (distance < margeDouce) poussee += Vector3.down * (1f - Mathf.Clamp01(distance / margeDouce));
+            if (poussee == Vector3.zero) return;
+            joueur.externalForces += centreDome.TransformDirection(poussee) * forceDouce;
         }
 
         // Le spectateur suit le joueur observé ; mort sans joueur à suivre : dehors.
@@ -984,17 +983,17 @@ namespace GreenHills
         {
             joueurSuivi = null;
             GameNetworkManager gnm = GameNetworkManager.Instance;
-            GameNetcodeStuff.PlayerControllerB p = gnm != null ? gnm.localPlayerController : null;
-            if (p == null) return false;
+            GameNetcodeStuff.PlayerControllerB local = gnm != null ? gnm.localPlayerController : null;
+            if (local == null) return false;
             // A dead player follows the spectated player; with nobody alive to follow, it counts
             // as outside.
-            if (p.isPlayerDead)
+            if (local.isPlayerDead)
             {
-                GameNetcodeStuff.PlayerControllerB s = p.spectatedPlayerScript;
-                return s != null && !s.isPlayerDead && s.isInsideFactory;
+                GameNetcodeStuff.PlayerControllerB observe = local.spectatedPlayerScript;
+                return observe != null && !observe.isPlayerDead && observe.isInsideFactory;
             }
-            joueurSuivi = p;
-            return p.isInsideFactory;
+            joueurSuivi = local;
+            return local.isInsideFactory;
         }
     }
 }
