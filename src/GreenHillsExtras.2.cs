@@ -128,8 +128,8 @@ namespace GreenHills
                 // config, creates it.
                 if (GreenHillsPlugin.Filtre == null || GreenHillsPlugin.Filtre.Value != "None")
                 {
-                    GameObject go = new GameObject("GreenHills_Filtre") { layer = GreenHillsAmbiance.CalqueVolume() };
-                    filtre = go.AddComponent<Volume>();
+                    GameObject objet = new GameObject("GreenHills_Filtre") { layer = GreenHillsAmbiance.CalqueVolume() };
+                    filtre = objet.AddComponent<Volume>();
                     filtre.isGlobal = true;
                     // A high priority so this global volume overrides the scene's own volumes.
                     filtre.priority = 1001f;
@@ -358,9 +358,9 @@ namespace GreenHills
         {
             // Walks from the object up to the root; anything under the props container or under an
             // object named with a GH_ or GreenHills_ prefix counts as part of Green Hills.
-            for (Transform parent = t; parent != null; parent = parent.parent)
+            for (Transform parcours = t; parcours != null; parcours = parcours.parent)
             {
-                if (parent == props || parent.name.StartsWith("GH_") || parent.name.StartsWith("GreenHills_"))
+                if (parcours == props || parcours.name.StartsWith("GH_") || parcours.name.StartsWith("GreenHills_"))
                 {
                     return true;
                 }
@@ -479,11 +479,11 @@ namespace GreenHills
             }
             float vitesse = Vitesse();
 
-            int seed = StartOfRound.Instance != null ? StartOfRound.Instance.randomMapSeed : 0;
+            int graine = StartOfRound.Instance != null ? StartOfRound.Instance.randomMapSeed : 0;
             // The track depends only on the round seed, so it stays the same for the whole round
             // and on every client. The list is loaded in sorted order for that reason; a file
             // added or removed changes which track a seed picks.
-            int morceau = new System.Random(seed).Next(musiques.Count);
+            int morceau = new System.Random(graine).Next(musiques.Count);
             AudioClip clip = musiques[morceau];
 
             float volume = GreenHillsPlugin.VolumeMusique != null ? GreenHillsPlugin.VolumeMusique.Value : 0.6f;
@@ -574,11 +574,11 @@ namespace GreenHills
                 echoSalle.diffusion = 100f;
                 echoSalle.density = 100f;
                 // Un filtre passe-bas existant est limité à 3200 Hz.
-                AudioLowPassFilter graves = source.GetComponent<AudioLowPassFilter>();
-                if (graves != null)
+                AudioLowPassFilter passeBas = source.GetComponent<AudioLowPassFilter>();
+                if (passeBas != null)
                 {
                     // Only lowers an existing cutoff, never raises it.
-                    graves.cutoffFrequency = Mathf.Min(graves.cutoffFrequency, 3200f);
+                    passeBas.cutoffFrequency = Mathf.Min(passeBas.cutoffFrequency, 3200f);
                 }
             }
         }
@@ -591,9 +591,9 @@ namespace GreenHills
             }
             if (fond == null)
             {
-                var go = new GameObject("GreenHills_FondSonore");
-                go.transform.SetParent(transform, false);
-                fond = go.AddComponent<AudioSource>();
+                var objet = new GameObject("GreenHills_FondSonore");
+                objet.transform.SetParent(transform, false);
+                fond = objet.AddComponent<AudioSource>();
                 fond.spatialBlend = 0f;
                 fond.loop = true;
                 fond.playOnAwake = false;
@@ -624,8 +624,8 @@ namespace GreenHills
             {
                 // The +7 offset means ambience and music are not drawn from the same random
                 // sequence, so with equal list sizes they don't always pick the same index.
-                int seed = (StartOfRound.Instance != null ? StartOfRound.Instance.randomMapSeed : 0) + 7;
-                AudioClip clip = fonds[new System.Random(seed).Next(fonds.Count)];
+                int graine = (StartOfRound.Instance != null ? StartOfRound.Instance.randomMapSeed : 0) + 7;
+                AudioClip clip = fonds[new System.Random(graine).Next(fonds.Count)];
                 fond.clip = clip;
                 // The start point uses Unity's shared random, so unlike the track choice it
                 // differs per player and per restart; the 1 s margin keeps it short of the clip's
@@ -647,16 +647,16 @@ namespace GreenHills
         private static string[] FichiersAudio(string nom)
         {
             var fichiers = new List<string>();
-            string direct = Path.Combine(GreenHillsPlugin.Dossier, nom);
-            if (Directory.Exists(direct))
+            string dossier = Path.Combine(GreenHillsPlugin.Dossier, nom);
+            if (Directory.Exists(dossier))
             {
-                fichiers.AddRange(Directory.GetFiles(direct));
+                fichiers.AddRange(Directory.GetFiles(dossier));
             }
             else
             {
                 // Failing to create the folder is ignored; the search below still runs on the
                 // plugin folder.
-                try { Directory.CreateDirectory(direct); } catch { }
+                try { Directory.CreateDirectory(dossier); } catch { }
             }
             foreach (string fichier in Directory.GetFiles(GreenHillsPlugin.Dossier, "*", SearchOption.AllDirectories))
             {

@@ -141,11 +141,11 @@ namespace GreenHills
 
             // La musique joue en plein jour, au début de la nuit tant qu'il ne
             // fait pas tout à fait noir, et sous les lumières rouges
-            bool actiff = ambiance.EstNuit && ambiance.Sombre < 0.999f;
+            bool debutNuit = ambiance.EstNuit && ambiance.Sombre < 0.999f;
             bool rouge = GreenHillsAnimations.Rouge;
             // A missing setting counts as on. Playback is started by SuivreProgramme; only the
             // stop happens here.
-            bool actif = (rouge || (!ambiance.EstNuit && ambiance.PleinJour) || actiff)
+            bool actif = (rouge || (!ambiance.EstNuit && ambiance.PleinJour) || debutNuit)
                 && musiques.Count > 0
                 && (GreenHillsPlugin.ActiverMusique == null || GreenHillsPlugin.ActiverMusique.Value);
             if (actif != musiqueActive)
@@ -163,7 +163,7 @@ namespace GreenHills
             // Both branches meet at nightfall at 3 / (3 + pente), so the fade does not jump. With
             // pente 9: 3 s before night it is 0; at night fall it is 0.25; at Sombre 0.5 it is (3
             // + 4.5) / 12 = 0.625.
-            float fonte = actiff ? (FonteAvantCoucher + ambiance.Sombre * pente) / (FonteAvantCoucher + pente)
+            float fonte = debutNuit ? (FonteAvantCoucher + ambiance.Sombre * pente) / (FonteAvantCoucher + pente)
                 : !ambiance.EstNuit && avantNuit < FonteAvantCoucher ? (FonteAvantCoucher - avantNuit) / (FonteAvantCoucher + pente)
                 : 0f;
             bool fonteActive = GreenHillsPlugin.FonteAuCoucher == null || GreenHillsPlugin.FonteAuCoucher.Value;
@@ -185,8 +185,8 @@ namespace GreenHills
             if (actif && filtre == null && (GreenHillsPlugin.Filtre == null || GreenHillsPlugin.Filtre.Value != "None"))
             {
                 // Au-dessus des volumes de la partie
-                GameObject volume = new GameObject("GreenHills_Filtre") { layer = GreenHillsAmbiance.CalqueVolume() };
-                filtre = volume.AddComponent<Volume>();
+                GameObject objet = new GameObject("GreenHills_Filtre") { layer = GreenHillsAmbiance.CalqueVolume() };
+                filtre = objet.AddComponent<Volume>();
                 filtre.isGlobal = true;
                 filtre.priority = 1001f;
                 filtre.sharedProfile = ProfilEblouissant();
@@ -480,11 +480,11 @@ namespace GreenHills
             float poussee = Mathf.Pow(t, 1.5f);
             float houle = Mathf.Sin(temps * 4.4f) * Mathf.Lerp(0.015f, 0.1f, poussee);
             float fremis = Mathf.Sin(temps * 37f) * Mathf.Lerp(0.002f, 0.015f, poussee);
-            float noise = Mathf.PerlinNoise(temps * 1.7f, 0.37f);
+            float bruit = Mathf.PerlinNoise(temps * 1.7f, 0.37f);
             // The break threshold drops from 0.85 to 0.55 as the fade grows, so breaks become more
             // frequent.
             float seuilBrisure = Mathf.Lerp(0.85f, 0.55f, poussee);
-            float brisure = noise > seuilBrisure ? (noise - seuilBrisure) / (1f - seuilBrisure) : 0f;
+            float brisure = bruit > seuilBrisure ? (bruit - seuilBrisure) / (1f - seuilBrisure) : 0f;
             float allure = Vitesse() * (1f + houle + fremis - 0.18f * poussee - 0.4f * brisure);
             foreach (AudioSource source in sources)
             {
@@ -495,11 +495,11 @@ namespace GreenHills
                 AudioLowPassFilter filtreBas = source.GetComponent<AudioLowPassFilter>();
                 if (filtreBas == null) continue;
                 // The first cutoff seen is kept as the base, so the lerp always starts from it and
-                // not from last frame's lowered value. PoserEffets has already capped that base at
-                // 3200 Hz.
-                if (!coupuresBase.TryGetValue(filtreBas, out float base_)) coupuresBase[filtreBas] = base_ = filtreBas.cutoffFrequency;
+                // not from last frame's lowered value. With the echo on, PoserEffets has already capped
+                // that base at 3200 Hz.
+                if (!coupuresBase.TryGetValue(filtreBas, out float coupureBase)) coupuresBase[filtreBas] = coupureBase = filtreBas.cutoffFrequency;
                 // With base 3200, poussee 1 and no break: 3200 + 0.7 × (900 − 3200) = 1590 Hz.
-                filtreBas.cutoffFrequency = Mathf.Lerp(base_, 900f, Mathf.Clamp01(0.7f * poussee + 0.3f * brisure));
+                filtreBas.cutoffFrequency = Mathf.Lerp(coupureBase, 900f, Mathf.Clamp01(0.7f * poussee + 0.3f * brisure));
             }
         }
 
@@ -597,9 +597,7 @@ namespace GreenHills
                 reverbe.room = Mathf.Lerp(-2500f, 0f, echo);
                 reverbe.roomHF = -1200f;
                 reverbe.decayTime = Mathf.Lerp(1.5f, 6f, echo);
-                // This reuses FonteRouge's value (0.6); changing that constant also changes the
-                // reverb.
-                reverbe.decayHFRatio = FonteRouge;
+                reverbe.decayHFRatio = 0.6f;
                 reverbe.reflectionsLevel = -800f;
                 reverbe.reflectionsDelay = 0.04f;
                 reverbe.reverbLevel = Mathf.Lerp(-600f, 300f, echo);
