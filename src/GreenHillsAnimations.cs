@@ -207,11 +207,11 @@ namespace GreenHills
             }
 
             var gestionnaire = NetworkManager.Singleton == null ? null : NetworkManager.Singleton.SpawnManager;
-            var spawnes = gestionnaire == null
+            var apparus = gestionnaire == null
                 ? (IEnumerable<NetworkObject>)FindObjectsOfType<NetworkObject>()
                 : gestionnaire.SpawnedObjectsList;
 
-            foreach (var no in spawnes.ToList())
+            foreach (var no in apparus.ToList())
             {
                 if (no == null || !no.name.StartsWith("GH_Animation")) continue;
                 // Mannequins already known, including those added by Creer, are skipped.
@@ -390,14 +390,14 @@ namespace GreenHills
 
                 if (Time.time < prochain) continue;
 
-                var candidates = animations.Where(x => x.sortie && !x.sousTerre && x.t != null
+                var candidats = animations.Where(x => x.sortie && !x.sousTerre && x.t != null
                                                        && !EnTrainDeSortir(x) && Time.time >= x.immobileJusqua
                                                        && !x.regardee).ToList();
                 // A mannequin already following this player is preferred; otherwise any eligible
                 // one is taken.
-                var a = candidates.Where(x => x.suivi == p).OrderBy(_ => Hasard.Next()).FirstOrDefault()
-                        ?? candidates.OrderBy(_ => Hasard.Next()).FirstOrDefault();
-                Vector3? point = a == null ? (Vector3?)null : PointEnFace(p, a);
+                var a = candidats.Where(x => x.suivi == p).OrderBy(_ => Hasard.Next()).FirstOrDefault()
+                        ?? candidats.OrderBy(_ => Hasard.Next()).FirstOrDefault();
+                Vector3? point = a == null ? null : PointEnFace(p, a);
                 if (point == null)
                 {
                     prochainEnFace[p] = Time.time + 2f;      // pas de point pour l'instant : on réessaie vite
@@ -440,13 +440,13 @@ namespace GreenHills
                 var pos = p.transform.position
                           + Quaternion.Euler(0, UnityEngine.Random.Range(-6f, 6f), 0) * devant
                           * UnityEngine.Random.Range(35f, 50f);
-                if (!Physics.Raycast(new Vector3(pos.x, haut, pos.z), Vector3.down, out RaycastHit f,
+                if (!Physics.Raycast(new Vector3(pos.x, haut, pos.z), Vector3.down, out RaycastHit sol,
                                      ambiance.hauteurMur + 300, StartOfRound.Instance.collidersAndRoomMaskAndDefault,
                                      QueryTriggerInteraction.Ignore)) continue;
-                if (!SurTerrainOuRoute(f)) continue;
+                if (!SurTerrainOuRoute(sol)) continue;
 
-                if (!UnityEngine.AI.NavMesh.SamplePosition(f.point, out var nav, 8f, -1)
-                    || Mathf.Abs(nav.position.y - f.point.y) > 2f) continue;
+                if (!UnityEngine.AI.NavMesh.SamplePosition(sol.point, out var nav, 8f, -1)
+                    || Mathf.Abs(nav.position.y - sol.point.y) > 2f) continue;
 
                 var point = nav.position;
                 if (!ambiance.EstDansLeDome(point)) continue;
@@ -474,9 +474,9 @@ namespace GreenHills
         private bool Sortir(List<GameNetcodeStuff.PlayerControllerB> joueurs)
         {
             // A mannequin spawned less than AttenteCreee (3 s) ago is not used yet. Mannequins
-            // found by Trouver keep neeTemps at -100, so they qualify at once.
+            // found by Trouver keep naissance at -100, so they qualify at once.
             var a = animations.FirstOrDefault(x => !x.sortie && x.t != null && x.no.IsSpawned
-                                                   && Time.time > x.neeTemps + AttenteCreee);
+                                                   && Time.time > x.naissance + AttenteCreee);
 
             if (a == null)
             {
@@ -484,7 +484,7 @@ namespace GreenHills
                 // Returning false keeps the release quota, so the new mannequin goes out on a
                 // later frame.
                 if (animations.Count < Limite
-                    && !animations.Any(x => !x.sortie && Time.time <= x.neeTemps + AttenteCreee))
+                    && !animations.Any(x => !x.sortie && Time.time <= x.naissance + AttenteCreee))
                     Creer();
                 return false;
             }
@@ -621,10 +621,10 @@ namespace GreenHills
                 // player; after that it is anywhere in the dome.
                 if (tour < 80 && joueurs.Count > 0)
                 {
-                    var p = joueurs[rnd.Next(joueurs.Count)].transform.position;
+                    var ici = joueurs[rnd.Next(joueurs.Count)].transform.position;
                     float angle = (float)rnd.NextDouble() * Mathf.PI * 2f;
                     float distance = Mathf.Lerp(ApparitionMin, ApparitionMax, (float)rnd.NextDouble());
-                    depart = new Vector3(p.x + Mathf.Cos(angle) * distance, haut, p.z + Mathf.Sin(angle) * distance);
+                    depart = new Vector3(ici.x + Mathf.Cos(angle) * distance, haut, ici.z + Mathf.Sin(angle) * distance);
                 }
                 else
                 {
@@ -685,8 +685,8 @@ namespace GreenHills
                 a.ressortirEnFace = null;
 
                 // Sur le point choisi par EnFace, tournée vers le joueur.
-                var de = Plat(joueur.transform.position - point);
-                Teleporter(a, point, de.sqrMagnitude > .01f ? Quaternion.LookRotation(de) : a.t.rotation);
+                var vers = Plat(joueur.transform.position - point);
+                Teleporter(a, point, vers.sqrMagnitude > .01f ? Quaternion.LookRotation(vers) : a.t.rotation);
                 a.sousTerre = false;
                 a.chemin.Clear();
                 a.prochainChemin = 0f;
@@ -700,16 +700,16 @@ namespace GreenHills
             }
 
             // Uses the shared unseeded generator, so reappearances are not reproducible.
-            var point2 = PointDansLeChamp(joueur, joueurs, Hasard, a);
-            if (point2 == null)
+            var emplacement = PointDansLeChamp(joueur, joueurs, Hasard, a);
+            if (emplacement == null)
             {
                 a.ressortirA = Time.time + 1f;        // on réessaie dans une seconde
                 return;
             }
 
-            var reg = Quaternion.LookRotation(Plat(joueur.transform.position - point2.Value).sqrMagnitude > .01f
-                ? Plat(joueur.transform.position - point2.Value) : Vector3.forward);
-            Teleporter(a, point2.Value, reg);
+            var regard = Quaternion.LookRotation(Plat(joueur.transform.position - emplacement.Value).sqrMagnitude > .01f
+                ? Plat(joueur.transform.position - emplacement.Value) : Vector3.forward);
+            Teleporter(a, emplacement.Value, regard);
             a.sousTerre = false;
             a.chemin.Clear();
             a.prochainChemin = 0f;                 // nouveau chemin depuis ce point
@@ -741,7 +741,7 @@ namespace GreenHills
             crees.Add(no);
 
             var a = new Animation { no = no, t = no.transform, garageY = niveau,
-                                     dernierePos = no.transform.position, neeTemps = Time.time };
+                                     dernierePos = no.transform.position, naissance = Time.time };
             PreparerMembres(a);
             animations.Add(a);
         }
@@ -761,10 +761,10 @@ namespace GreenHills
             if (Time.time >= a.prochainRegard || (a.cible != null && !joueurs.Contains(a.cible)))
             {
                 a.prochainRegard = Time.time + .1f;
-                var regardees = joueurs.Where(p => Voit(p, a)).ToList();
+                var observateurs = joueurs.Where(p => Voit(p, a)).ToList();
                 bool avant = a.regardee;
-                a.regardee = regardees.Count > 0;
-                a.cible = a.regardee ? regardees.OrderBy(p => (p.transform.position - a.t.position).sqrMagnitude).First() : null;
+                a.regardee = observateurs.Count > 0;
+                a.cible = a.regardee ? observateurs.OrderBy(p => (p.transform.position - a.t.position).sqrMagnitude).First() : null;
 
                 // When it stops being watched, it holds the spot where it stands for 5–10 s before
                 // choosing a new one.
@@ -843,9 +843,8 @@ namespace GreenHills
                 a.prochainChemin = Time.time + .4f;
                 a.chemin.Clear();
                 a.coin = 0;
-                var fin0 = but;
-                a.direct = !Chemin(a.t.position, fin0);
-                if (a.direct) a.chemin.Add(fin0);
+                a.direct = !Chemin(a.t.position, but);
+                if (a.direct) a.chemin.Add(but);
                 else a.chemin.AddRange(navPath.corners.Skip(1));
             }
 
@@ -875,11 +874,11 @@ namespace GreenHills
             // NavMesh corners already lie on the mesh.
             if (a.direct) fin = AuSol(a, fin);
 
-            var vue = fin - a.t.position;
-            vue.y = 0;
+            var direction = fin - a.t.position;
+            direction.y = 0;
             // Turning is capped at 720°/s while watched and 240°/s otherwise.
-            if (vue.sqrMagnitude > 1e-6f)
-                a.t.rotation = Quaternion.RotateTowards(a.t.rotation, Quaternion.LookRotation(vue),
+            if (direction.sqrMagnitude > 1e-6f)
+                a.t.rotation = Quaternion.RotateTowards(a.t.rotation, Quaternion.LookRotation(direction),
                                                         (a.regardee ? 720f : 240f) * Time.deltaTime);
             a.t.position = fin;
         }
@@ -887,12 +886,12 @@ namespace GreenHills
         private bool Chemin(Vector3 depart, Vector3 arrivee)
         {
             // The start must be within 6 m of the NavMesh and the goal within 15 m.
-            if (!UnityEngine.AI.NavMesh.SamplePosition(depart, out var d, 6f, -1)) return false;
-            if (!UnityEngine.AI.NavMesh.SamplePosition(arrivee, out var b, 15f, -1)) return false;
+            if (!UnityEngine.AI.NavMesh.SamplePosition(depart, out var navDepart, 6f, -1)) return false;
+            if (!UnityEngine.AI.NavMesh.SamplePosition(arrivee, out var navArrivee, 15f, -1)) return false;
 
             bool Essai(int agent)
             {
-                return UnityEngine.AI.NavMesh.CalculatePath(d.position, b.position,
+                return UnityEngine.AI.NavMesh.CalculatePath(navDepart.position, navArrivee.position,
                            new UnityEngine.AI.NavMeshQueryFilter { agentTypeID = agent, areaMask = -1 }, navPath)
                        && navPath.status != UnityEngine.AI.NavMeshPathStatus.PathInvalid
                        && navPath.corners.Length > 0;
@@ -993,7 +992,7 @@ namespace GreenHills
 
         private bool ToucheVehicule(GameNetcodeStuff.PlayerControllerB local, Vector3 pied)
         {
-            // The nearest vehicle and its box are recomputed at most once per second.
+            // While a vehicle is held, it and its box are recomputed at most once per second.
             if (vehicule == null || Time.time >= prochaineMesureVehicule)
             {
                 prochaineMesureVehicule = Time.time + 1f;
@@ -1106,8 +1105,8 @@ namespace GreenHills
             }
 
             // Above 6 m/s counts as running and above 0.15 m/s as moving. A walking figure changes
-            // pose every 0.6 s and a running one every 1/7 s. A jump or a change of gait changes
-            // it at once. A still figure keeps its pose once it has one.
+            // pose every 0.6 s and a running one every 1/7 s. A change of gait changes it at once;
+            // a jump only moves the frozen spot. A still figure keeps its pose once it has one.
             bool course = a.vitesseVue > 6f;
             bool bouge = a.vitesseVue > .15f;
             if (!a.figee || saut || (bouge && (Time.time >= a.prochaineImage || course != a.enCourse)))
@@ -1182,7 +1181,7 @@ namespace GreenHills
             const int frequence = 44100;
             // 7056 samples at 44100 Hz is 0.16 s. The time step below must use the same rate.
             int n = 7056;
-            var data = new float[n];
+            var echantillons = new float[n];
             float aigu = sourd ? R(700f, 900f) : R(1100f, 1600f);
             float grave = sourd ? R(110f, 160f) : R(240f, 360f);
             float echo = R(.008f, .016f);
@@ -1190,7 +1189,7 @@ namespace GreenHills
 
             for (int i = 0; i < n; i++)
             {
-                float t = i / 44100f;
+                float t = (float)i / frequence;
                 float blanc = (float)(rnd.NextDouble() * 2d - 1d);
                 // One-pole low-pass on white noise. 0.08 gives the soft thud and 0.5 the brighter
                 // click.
@@ -1206,16 +1205,16 @@ namespace GreenHills
                 }
 
                 // A 0.8 ms fade-in avoids a click at the start.
-                data[i] = v * Mathf.Clamp01(t / .0008f);
+                echantillons[i] = v * Mathf.Clamp01(t / .0008f);
             }
 
             // The result is normalized to a 0.9 peak. The small floor avoids dividing by zero on a
             // silent buffer.
-            float crete = Mathf.Max(.0001f, data.Max(x => Mathf.Abs(x)));
-            for (int i = 0; i < n; i++) data[i] = data[i] / crete * .9f;
+            float crete = Mathf.Max(.0001f, echantillons.Max(x => Mathf.Abs(x)));
+            for (int i = 0; i < n; i++) echantillons[i] = echantillons[i] / crete * .9f;
 
             var clip = AudioClip.Create($"GreenHills_Clac_{(sourd ? "sourd" : "dur")}_{variante}", n, 1, frequence, false);
-            clip.SetData(data, 0);
+            clip.SetData(echantillons, 0);
             return clip;
         }
 
@@ -1430,14 +1429,14 @@ namespace GreenHills
 
         /// <summary>
         /// Per-mannequin state. The server uses the path, target and burrow fields; every peer uses
-        /// the pose and sound fields. neeTemps and sortieDebut start at -100 so a mannequin that is
+        /// the pose and sound fields. naissance and sortieDebut start at -100 so a mannequin that is
         /// found is eligible at once and is not rising.
         /// </summary>
         private class Animation
         {
             public NetworkObject no;
             public Transform t;
-            public float neeTemps = -100f;
+            public float naissance = -100f;
             public float garageY;
             public bool sortie;
             public int coin;
