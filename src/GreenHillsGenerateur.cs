@@ -20,7 +20,7 @@ public class GreenHillsGenerateur : MonoBehaviour
     private Quaternion debout;
 
     private const int Valeur = 350;
-    private const float F0 = 0.25f;
+    private const float Plancher = 0.25f;
     private const float BasApparatus = 0.7f;
     private const float Dessus = 0.99f;
     private const float Profond = 0.2f;
@@ -58,14 +58,14 @@ public class GreenHillsGenerateur : MonoBehaviour
         if (ambiance == null || StartOfRound.Instance == null) return;
         if (Instance != null) Destroy(Instance);
 
-        var datas = ambiance.transform.root.GetComponentsInChildren<Transform>(true);
+        var descendants = ambiance.transform.root.GetComponentsInChildren<Transform>(true);
         // The name filter accepts exactly "Maison_" plus three characters, the first a digit. A
         // GH_PasDoree child opts a house out. The ordinal sort gives every client the same list
         // order, which the seeded pick relies on to land on the same house.
-        var maisons = datas.Where(t => t.name.Length == 10 && t.name.StartsWith("Maison_")
+        var maisons = descendants.Where(t => t.name.Length == 10 && t.name.StartsWith("Maison_")
             && char.IsDigit(t.name[7]) && t.gameObject.activeInHierarchy && t.Find("Corps") != null
             && t.Find("GH_PasDoree") == null).OrderBy(t => t.name, StringComparer.Ordinal).ToList();
-        var modele = datas.FirstOrDefault(t => t.name == "GH_MaisonVide");
+        var modele = descendants.FirstOrDefault(t => t.name == "GH_MaisonVide");
         if (maisons.Count == 0 || modele == null)
         {
             GreenHillsPlugin.Log.LogWarning($"[Générateur] pas de maison dorée ({maisons.Count} maison(s) possible(s), maison vide {(modele != null ? "trouvée" : "absente")}).");
@@ -120,7 +120,7 @@ public class GreenHillsGenerateur : MonoBehaviour
             }
 
         // ----- Socle de musée, posé au Y local 0.25 de Corps.
-        var sol = corps.TransformPoint(new Vector3(0, F0, 0));
+        var sol = corps.TransformPoint(new Vector3(0, Plancher, 0));
         ConstruireSocle(sol);
 
         debout = maison.rotation * Quaternion.Euler(90, 0, 0);
@@ -134,14 +134,14 @@ public class GreenHillsGenerateur : MonoBehaviour
     {
         var o = (Material[])mats.Clone();
         for (int i = 0; i < o.Length; i++)
-            if (o[i] != null && o[i].name.StartsWith("M_Toit_Rose")) o[i] = Or_(o[i]);
+            if (o[i] != null && o[i].name.StartsWith("M_Toit_Rose")) o[i] = MateriauOr(o[i]);
         return o;
     }
 
     private Material materielOr;
     private static readonly Color Or = new(0.97f, 0.79f, 0.27f);
 
-    private Material Or_(Material source)
+    private Material MateriauOr(Material source)
     {
         // One gold material serves every roof material, built from the first source encountered.
         if (materielOr != null) return materielOr;
@@ -151,7 +151,7 @@ public class GreenHillsGenerateur : MonoBehaviour
         if (materielOr.HasProperty("_BaseColor"))     materielOr.SetColor("_BaseColor", Or);
         if (materielOr.HasProperty("_Color"))         materielOr.SetColor("_Color", Or);
         if (materielOr.HasProperty("_Metallic"))      materielOr.SetFloat("_Metallic", 0f);
-        if (materielOr.HasProperty("_Smoothness"))    materielOr.SetFloat("_Smoothness", Profond);
+        if (materielOr.HasProperty("_Smoothness"))    materielOr.SetFloat("_Smoothness", 0.2f);
         return materielOr;
     }
 
@@ -193,17 +193,17 @@ public class GreenHillsGenerateur : MonoBehaviour
         // The furniture is a networked object, found by lying within 0.5 m (0.25 = 0.5²) of the
         // Mobilier anchor. Until it spawns, this returns without setting mobilierTraite, and
         // Update retries every second.
-        var loin = FindObjectsOfType<NetworkObject>().FirstOrDefault(n =>
+        var mobilier = FindObjectsOfType<NetworkObject>().FirstOrDefault(n =>
             n.name.StartsWith("GH_Mobilier") && (n.transform.position - ancre.position).sqrMagnitude < 0.25f);
-        if (loin == null) return; // pas encore spawné : on attend le prochain passage
+        if (mobilier == null) return; // pas encore spawné : on attend le prochain passage
         // Marked done before the Echelle lookup, so a missing Echelle ends all attempts.
         mobilierTraite = true;
-        var tout = loin.transform.Find("Echelle");
-        if (tout == null) return;
+        var echelle = mobilier.transform.Find("Echelle");
+        if (echelle == null) return;
         int retires = 0;
-        foreach (Transform enfant in tout)
+        foreach (Transform enfant in echelle)
             if (enfant.name.StartsWith("Meuble_")) { enfant.gameObject.SetActive(false); retires++; }
-        foreach (var r in tout.GetComponentsInChildren<MeshRenderer>(true))
+        foreach (var r in echelle.GetComponentsInChildren<MeshRenderer>(true))
             if (r.name == "Porte_Entree") r.sharedMaterials = Dorer(r.sharedMaterials);
         GreenHillsPlugin.Log.LogInfo($"[Générateur] {retires} meuble(s) retiré(s), porte d'entrée dorée.");
     }
@@ -278,7 +278,7 @@ public class GreenHillsGenerateur : MonoBehaviour
         Forme(PrimitiveType.Cube, new Vector3(0, 0.08f + h / 2f, 0), new Vector3(0.8f, h, 0.8f), mur, true);
         // The plate's half-size of 0.44 overhangs the 0.8 body by 0.04 per side. The hole of
         // radius RayonPrise is 0.25 deep, so its floor is at 0.74.
-        Piece("Dessus_Troue", new Vector3(0, Dessus, 0), Garde(PlaqueTrouee(0.44f, RayonPrise, F0, F0)), new[] { mur, noir }, true);
+        Piece("Dessus_Troue", new Vector3(0, Dessus, 0), Garde(PlaqueTrouee(0.44f, RayonPrise, 0.25f, 0.25f)), new[] { mur, noir }, true);
         // The ring spans radius 0.335 to 0.37, starting at the hole's edge. At 0.012 tall from
         // 0.986 it tops out at 0.998, just above the plate at 0.99.
         Piece("Lisere", new Vector3(0, 0.986f, 0), Garde(Anneau(RayonPrise, 0.37f, 0.012f, 48)), new[] { laiton }, false);
@@ -565,12 +565,12 @@ public class GreenHillsGenerateur : MonoBehaviour
     // ------------------------------------------------------------------ la prise de l'apparatus
     internal static void Pris(LungProp lp)
     {
-        var G = Instance;
-        if (G == null || GreenHillsAnimations.ModeRouge) return;
+        var generateur = Instance;
+        if (generateur == null || GreenHillsAnimations.ModeRouge) return;
         // Also accepts an untracked apparatus within 4 m (16 = 4²) of the pin point, as on a
         // client that picks it up before the one-second search has found it.
-        if (lp != G.apparatus && (lp.transform.position - G.haut).sqrMagnitude > 16f) return;
-        G.priseTemps = Time.time;
+        if (lp != generateur.apparatus && (lp.transform.position - generateur.haut).sqrMagnitude > 16f) return;
+        generateur.priseTemps = Time.time;
         GreenHillsAnimations.Declencher();
         GreenHillsPlugin.Log.LogInfo("[Générateur] l'apparatus a été pris : mode rouge.");
     }

@@ -81,7 +81,7 @@ namespace GreenHills
         /// The shared clips are static so every instance and every entity reuses the same
         /// synthesized data; each is built lazily wherever it is first needed.
         /// </summary>
-        private static AudioClip coups;       // boucle de 9 s
+        private static AudioClip coupsClip;       // boucle de 9 s
         private static AudioClip chocClip;    // premier coup isolé
         private static AudioClip souffleClip, murmuresClip;
         private readonly HashSet<ulong> chanceux = new HashSet<ulong>();
@@ -145,7 +145,7 @@ namespace GreenHills
         {
             if (souffleClip == null) souffleClip = SonDuSouffle();
             if (murmuresClip == null) murmuresClip = SonDesMurmures();
-            if (coups == null) coups = SonDesCoups();
+            if (coupsClip == null) coupsClip = SonDesCoups();
             TrouverMaisons();
         }
 
@@ -188,7 +188,7 @@ namespace GreenHills
         /// </summary>
         private void DebutNuit(int nuit)
         {
-            foreach (Sourire m in sourires) if (m.go != null) Effacer(m.go);
+            foreach (Sourire s in sourires) if (s.go != null) Effacer(s.go);
             sourires.Clear();
             chanceux.Clear();
 
@@ -287,11 +287,11 @@ namespace GreenHills
             {
                 if (!t.name.StartsWith("Maison_") || t.Find("Corps") == null) continue;
                 Maison m = new Maison { t = t };
-                float douteux = 12f;
+                float plusPres = 12f;
                 foreach (AnimatedObjectTrigger p in portes)
                 {
                     float d = Vector3.Distance(p.transform.position, t.position);
-                    if (d < douteux) { douteux = d; m.porte = p; }  // la porte la plus proche, à moins de 12 m
+                    if (d < plusPres) { plusPres = d; m.porte = p; }  // la porte la plus proche, à moins de 12 m
                 }
                 // battant : premier mesh de la porte, secoué par les coups
                 if (m.porte != null)
@@ -438,13 +438,13 @@ namespace GreenHills
         private void Voler(Sourire s, PlayerControllerB p, float vitesse, PlayerControllerB local)
         {
             vitesse = Mathf.Min(vitesse, 440f); // plafond de vitesse
-            Vector3 ceuxCi = p.transform.position + Vector3.up * 1.4f;
+            Vector3 pointJoueur = p.transform.position + Vector3.up * 1.4f;
             Maison maisonCible = MaisonDe(p.transform.position);
             // derriere is true only when the target's house door exists and is closed.
             bool derriere = maisonCible != null && maisonCible.porte != null && !maisonCible.porte.boolValue;
-            Maison deja = MaisonDe(s.pos);
-            if (deja == null) s.entre = null;       // hors de la maison : plus de note sur son entrée
-            else if (s.entre != deja && (deja.porte == null || deja.porte.boolValue)) s.entre = deja;
+            Maison maisonActuelle = MaisonDe(s.pos);
+            if (maisonActuelle == null) s.entre = null;       // hors de la maison : plus de note sur son entrée
+            else if (s.entre != maisonActuelle && (maisonActuelle.porte == null || maisonActuelle.porte.boolValue)) s.entre = maisonActuelle;
             // Comparé par la maison elle-même : la recherche des maisons recrée leurs entrées.
             bool dedans = maisonCible != null && s.entre != null && s.entre.t == maisonCible.t;
             // au sol dès que la porte de la cible est close et qu'il n'est pas entré, ou quand la cible
@@ -457,19 +457,19 @@ namespace GreenHills
                 bool dansSaMaison = MaisonDe(s.pos) == maisonCible;
                 // While flying, the face first aims in front of the door and chases the player
                 // directly only once it is inside the same house.
-                but = terre || !dansSaMaison ? pointCible : ceuxCi;
+                but = terre || !dansSaMaison ? pointCible : pointJoueur;
                 if (!terre && !dansSaMaison
                     && Vector3.Distance(s.pos, pointCible) < 1.5f)
-                    but = maisonCible.t.TransformPoint(new Vector3(DevantPorte.x, DevantPorte.y, HautMaison - 9f));
+                    but = maisonCible.t.TransformPoint(new Vector3(DevantPorte.x, DevantPorte.y, 4f));
             }
-            else if (terre) but = ceuxCi + Vector3.up * 5.5f; // joueur dans la benne : au-dessus d'elle
+            else if (terre) but = pointJoueur + Vector3.up * 5.5f; // joueur dans la benne : au-dessus d'elle
             else
             {
                 // fond sur le joueur, d'autant plus haut qu'il est loin
-                Vector3 aplat = ceuxCi - s.pos; aplat.y = 0f;
+                Vector3 aplat = pointJoueur - s.pos; aplat.y = 0f;
                 // The goal rises 0.32 m per metre beyond 15 m of horizontal distance, up to 90 m:
                 // at 100 m away it is 27.2 m above the player.
-                but = ceuxCi + Vector3.up * Mathf.Clamp((aplat.magnitude - 15f) * 0.32f, 0f, 90f);
+                but = pointJoueur + Vector3.up * Mathf.Clamp((aplat.magnitude - 15f) * 0.32f, 0f, 90f);
             }
             // The detour is computed before moving and the floor clamp applied after, so the face
             // can go neither through walls nor into the ground.
@@ -487,7 +487,7 @@ namespace GreenHills
             if (maisonCible == null && terre && Vector3.Distance(s.pos, but) < 4f) PousserCruiser(s, p, local);
 
             // hors de l'approche au sol, le contact tue sa cible, sur le client de celle-ci
-            if (!terre && Vector3.Distance(s.pos, ceuxCi) < 1.2f + s.echelle * s.reduc * 0.6f
+            if (!terre && Vector3.Distance(s.pos, pointJoueur) < 1.2f + s.echelle * s.reduc * 0.6f
                 && (p == local) && !p.isPlayerDead)
                 p.KillPlayer(Vector3.up * 14f, true, CauseOfDeath.Snipped, 7);
         }
@@ -512,7 +512,7 @@ namespace GreenHills
             if (!Traverse(m, a, b)) return b;
             float dessus = 15f;
             Vector3 la = m.t.InverseTransformPoint(a);
-            // First climb straight up to 15 m above the house; only when already that high does it
+            // First climb straight up to 15 m above the house origin; only when already that high does it
             // move across to above the goal.
             if (la.y < dessus - 0.3f) return m.t.TransformPoint(new Vector3(la.x, dessus, la.z));
             Vector3 lb = m.t.InverseTransformPoint(b);
@@ -563,7 +563,7 @@ namespace GreenHills
                 benne.pushAudio.transform.position = benne.transform.position + (versMonstre.sqrMagnitude > 0.01f ? versMonstre.normalized * 2f : Vector3.zero);
                 benne.pushAudio.Play();
             }
-            else PlayChoc(s); // benne sans son de poussée : premier coup isolé
+            else JouerChoc(s); // benne sans son de poussée : premier coup isolé
             // The camera shake is local, for players within 25 m of the vehicle.
             if (local != null && !local.isPlayerDead && Vector3.Distance(local.transform.position, benne.transform.position) < 25f)
                 HUDManager.Instance?.ShakeCamera(ScreenShakeType.Small);
@@ -589,7 +589,7 @@ namespace GreenHills
         }
 
         // premier coup isolé de la boucle, joué quand la benne n'a pas de son de poussée
-        private static void PlayChoc(Sourire s)
+        private static void JouerChoc(Sourire s)
         {
             if (chocClip == null) chocClip = PremierCoup();
             if (s.choc == null)
@@ -605,17 +605,17 @@ namespace GreenHills
         // première demi-seconde des coups, fondue en queue
         private static AudioClip PremierCoup()
         {
-            if (coups == null) coups = SonDesCoups();
+            if (coupsClip == null) coupsClip = SonDesCoups();
             const float duree = 0.5f;
             // Takes at most the first 0.5 s, 22050 samples at 44.1 kHz.
-            int n = Mathf.Min(coups.samples, (int)(duree * coups.frequency));
+            int n = Mathf.Min(coupsClip.samples, (int)(duree * coupsClip.frequency));
             float[] d = new float[n];
-            coups.GetData(d, 0);
+            coupsClip.GetData(d, 0);
             const int fonduFin = 2000;
             // The last 2000 samples, about 45 ms, fade linearly to zero so the clip doesn't end
             // with a click; i < 0 is skipped when the clip is shorter than that.
             for (int i = n - fonduFin; i < n; i++) if (i >= 0) d[i] *= (n - i) / (float)fonduFin;
-            var choc = AudioClip.Create("GreenHills_Choc", n, 1, coups.frequency, false);
+            var choc = AudioClip.Create("GreenHills_Choc", n, 1, coupsClip.frequency, false);
             choc.SetData(d, 0);
             return choc;
         }
@@ -635,7 +635,7 @@ namespace GreenHills
                 if (src == null)
                 {
                     src = s.coups = s.go.AddComponent<AudioSource>();
-                    src.clip = coups != null ? coups : coups = SonDesCoups();
+                    src.clip = coupsClip != null ? coupsClip : coupsClip = SonDesCoups();
                     src.loop = true;
                     src.spatialBlend = 0.85f; src.rolloffMode = AudioRolloffMode.Linear;
                     src.minDistance = 4f; src.maxDistance = 70f;
@@ -712,9 +712,9 @@ namespace GreenHills
             }
             // la saturation douce (tanh) durcit le timbre des grosses amplitudes, pas celui des petites :
             // on normalise d'abord, puis on sature
-            float mxb = d.Max(x => Mathf.Abs(x));
+            float crete = d.Max(x => Mathf.Abs(x));
             // Normalizing to ±1 first makes the ×2.8 drive the same whatever the raw level.
-            for (int i = 0; i < n; i++) d[i] = (float)System.Math.Tanh(d[i] / mxb * 2.8f) * 0.98f;
+            for (int i = 0; i < n; i++) d[i] = (float)System.Math.Tanh(d[i] / crete * 2.8f) * 0.98f;
             var clip = AudioClip.Create("GreenHills_Coups", n, 1, 44100, false);
             clip.SetData(d, 0);
             return clip;
@@ -732,10 +732,10 @@ namespace GreenHills
             }
             float[] boucle = new float[n];
             System.Array.Copy(d, boucle, n);
-            float mx = boucle.Max(x => Mathf.Abs(x));
+            float crete = boucle.Max(x => Mathf.Abs(x));
             // Scaled to a peak of 0.95; an all-zero buffer is left alone so there is no division
             // by zero.
-            if (mx > 0f) for (int i = 0; i < n; i++) boucle[i] = boucle[i] / mx * 0.95f;
+            if (crete > 0f) for (int i = 0; i < n; i++) boucle[i] = boucle[i] / crete * 0.95f;
             var clip = AudioClip.Create(nom, n, 1, 44100, false);
             clip.SetData(boucle, 0);
             return clip;
@@ -784,7 +784,7 @@ namespace GreenHills
                 {
                     float longueur = 0.09f + (float)rng.NextDouble() * 0.17f;
                     float[] voyelle = voyelles[rng.Next(voyelles.Length)];
-                    bool lemot = rng.NextDouble() < 0.35;
+                    bool debutSouffle = rng.NextDouble() < 0.35;
                     int debut = (int)(t * 44100);
                     int nb = (int)(longueur * 44100);
                     for (int k = 0; k < nb && debut + k < d.Length; k++)
@@ -796,7 +796,7 @@ namespace GreenHills
                         float v = filtreVoyelle[0].Pas(bruit, voyelle[0] * hauteur, 0.25f)
                             + filtreVoyelle[1].Pas(bruit, voyelle[1] * hauteur, 0.25f) * 0.7f
                             + filtreVoyelle[2].Pas(bruit, voyelle[2] * hauteur, 0.3f) * 0.4f;
-                        if (lemot && u < 0.45f) v += souffleMot.Pas(bruit, 6000f, 0.6f) * 1.4f * (1f - u / 0.45f); // souffle en début de mot
+                        if (debutSouffle && u < 0.45f) v += souffleMot.Pas(bruit, 6000f, 0.6f) * 1.4f * (1f - u / 0.45f); // souffle en début de mot
                         d[debut + k] += v * enveloppe * (0.6f + 0.2f * voix);
                     }
                     // Mostly short 20–90 ms gaps between phonemes, with an 18 % chance of a
@@ -829,8 +829,8 @@ namespace GreenHills
 
             // bouche : lèvre haute U et lèvre basse L, des dents poussent de chacune vers l'autre
             Vector2 U(float s) => new Vector2(1.55f * s, -0.4f + 0.7f * s * s);
-            // At s = ±0.9 the two lips are only 0.05 apart; in the middle the gap is 0.75.
-            Vector2 L(float s) => new Vector2(1.55f * s, -1.15f + 1.45f * s * s);
+            // The gap is 0.75 in the middle, about 0.14 at s = ±0.9, and the lips meet at s = ±1.
+            Vector2 L(float s) => new Vector2(1.55f * s, -BasDuVisage + 1.45f * s * s);
 
             void Dents(System.Func<float, Vector2> bord, System.Func<float, Vector2> autre, int nb, float part, float etroit)
             {
@@ -845,7 +845,7 @@ namespace GreenHills
                     dir /= ecart;
                     float longueur = Mathf.Max(0.09f, ecart * part);
                     // Width follows the local curve length so the teeth share the lip evenly;
-                    // 1.86/nb is the parameter span per tooth.
+                    // 1.86/nb is a little over the 1.8/nb parameter span per tooth.
                     float largeur = (bord(s + 0.01f) - bord(s - 0.01f)).magnitude / 0.02f * (1.86f / nb);
                     Vector2 centre = pied + dir * (longueur * 0.5f + 0.02f);
                     Ellipse(vb, tb, centre, largeur * etroit * 0.5f, longueur * 0.5f, Mathf.Atan2(dir.y, dir.x) - Mathf.PI / 2f, 0f, 14);
