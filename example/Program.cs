@@ -180,9 +180,9 @@ namespace GreenHills.Exemple
             AudioSource hp = p.Extras.hautParleurs.GetComponentsInChildren<AudioSource>(true).First();
             AudioSource fond = p.Extras.GetComponentsInChildren<AudioSource>(true).FirstOrDefault(s => s.name == "GreenHills_FondSonore");
             var a = p.Ambiance;
-            var volume = GameObject.FindObjectsOfType<UnityEngine.Rendering.Volume>().Select(v => v.name).ToList();
+            var volumes = GameObject.FindObjectsOfType<UnityEngine.Rendering.Volume>().Select(v => v.name).ToList();
             Dire($"{moment} : dedans={a.JoueurDedans}, nuit={a.EstNuit}, sombre={a.Sombre:0.00}, soleil {(a.soleil.enabled ? a.soleil.intensity.ToString("0.00") : "éteint")}, "
-                + $"volumes [{string.Join(", ", volume)}], météo {(p.Horloge.effects.Any(e => e.effectEnabled) ? "active" : "coupée")}, "
+                + $"volumes [{string.Join(", ", volumes)}], météo {(p.Horloge.effects.Any(e => e.effectEnabled) ? "active" : "coupée")}, "
                 + $"horloge du HUD {p.Hud.Clock.canvasGroup.alpha:0}, soleil de la lune {(p.SoleilDeLaLune.enabled ? "visible" : "caché")}, "
                 + $"vent de la lune {(p.VentDeLaLune.mute ? "muet" : "audible")}, haut-parleurs "
                 + (hp.isPlaying ? $"« {hp.clip.name} » (hauteur {hp.pitch:0.00}, volume {hp.volume:0.00})" : "muets")

@@ -18,7 +18,7 @@ namespace GreenHills.Tests
         // ------------------------------------------------------------------ outils
 
         /// <summary>Fait tourner le jeu jusqu'à tant de secondes de jeu depuis le début de la journée (6 h).</summary>
-        private static void Jusqua(Partie p, float secondes) => Niveau.JusquA(p, 6f + secondes / 60f);
+        private static void JusquASecondes(Partie p, float secondes) => Niveau.JusquA(p, 6f + secondes / 60f);
 
         private static List<Volume> Volumes() =>
             Object.FindObjectsOfType<Volume>().Where(v => v.name == "GreenHills_Volume").ToList();
@@ -136,7 +136,7 @@ namespace GreenHills.Tests
             int periode;
             float ecoule;
 
-            Jusqua(p, 17f);
+            JusquASecondes(p, 17f);
             Assert.False(a.EstNuit);
             Assert.True(a.PleinJour);
             Assert.Equal(0f, a.Sombre);
@@ -149,7 +149,7 @@ namespace GreenHills.Tests
             Assert.All(lampes, l => Assert.False(l.enabled));
 
             // Une seconde dans le coucher de 2 s : à moitié sombre, pas encore noire.
-            Jusqua(p, 19f);
+            JusquASecondes(p, 19f);
             Assert.True(a.EstNuit);
             Assert.False(a.PleinJour);
             Assert.InRange(a.Sombre, 0.4f, 0.6f);
@@ -159,7 +159,7 @@ namespace GreenHills.Tests
             Assert.All(lampes, l => Assert.False(l.enabled));
 
             // À mi-chemin des étoiles (9 s après le coucher) : lampadaires et étoiles à moitié.
-            Jusqua(p, 24.5f);
+            JusquASecondes(p, 24.5f);
             Assert.Equal(1f, a.Sombre);
             Assert.False(a.NuitNoire(out _));
             Assert.Equal("M_CielNuit", a.dome.sharedMaterial.name);
@@ -167,7 +167,7 @@ namespace GreenHills.Tests
             Assert.All(lampes, l => { Assert.True(l.enabled); Assert.InRange(l.intensity, 2.7f, 3.3f); });
 
             // Coucher et étoiles passés : nuit noire, ciel de nuit, lampadaires allumés.
-            Jusqua(p, 30f);
+            JusquASecondes(p, 30f);
             Assert.True(a.EstNuit);
             Assert.Equal(1f, a.Sombre);
             Assert.True(a.NuitNoire(out int index));
@@ -181,7 +181,7 @@ namespace GreenHills.Tests
             Assert.All(lampes, l => { Assert.True(l.enabled); Assert.Equal(3f * 2f, l.intensity, 3); });
 
             // La nuit finit à 32 s, le lever dure 11 s : plein jour à 44 s.
-            Jusqua(p, 44f);
+            JusquASecondes(p, 44f);
             Assert.False(a.EstNuit);
             Assert.True(a.PleinJour);
             Assert.Equal(0f, a.Sombre);
@@ -203,7 +203,7 @@ namespace GreenHills.Tests
                 ("Nights", "Duration of each night (seconds)", "3"), ("Smiles", "Smiles enabled", "false")));
             Niveau.Generer(p);
             GreenHillsAmbiance a = p.Ambiance;
-            Jusqua(p, 30f);
+            JusquASecondes(p, 30f);
             Assert.False(a.EstNuit);
 
             // Entrer en pleine nuit noire : tout de suite sombre, sans fondu.
@@ -219,7 +219,7 @@ namespace GreenHills.Tests
             Assert.InRange(a.SecondesAvantNuit(), 5.8f, 6.1f);
 
             // Les deux nuits finies (32 s et 50 s) : deux périodes passées, comptées depuis la dernière.
-            Jusqua(p, 62f);
+            JusquASecondes(p, 62f);
             Assert.True(a.PeriodeEnCours(out int periode, out float ecoule));
             Assert.Equal(2, periode);
             Assert.InRange(ecoule, 11.8f, 12.2f);

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -42,7 +41,7 @@ namespace GreenHills.Tests
             UnityEngine.Random.InitState(0);
             new Harmony("ak.greenhills").UnpatchAll("ak.greenhills");
             foreach (string nom in new[] { "musiques", "fonds", "integres" })
-                ((IEnumerable)Champ(typeof(GreenHillsExtras), nom).GetValue(null)).GetType().GetMethod("Clear")
+                Champ(typeof(GreenHillsExtras), nom).GetValue(null).GetType().GetMethod("Clear")
                     .Invoke(Champ(typeof(GreenHillsExtras), nom).GetValue(null), null);
             Champ(typeof(GreenHillsExtras), "chargementLance").SetValue(null, false);
             Champ(typeof(GreenHillsSecurite), "signale").SetValue(null, false);

@@ -78,8 +78,7 @@ public class RoundManager : NetworkBehaviour
             }
             int valeur = (int)(hasard.Next(item.minValue, item.maxValue) * scrapValueMultiplier);
             GameObject copie = Instantiate(item.spawnPrefab, position, Quaternion.identity, spawnedScrapContainer);
-            GrabbableObject objet = copie.GetComponent<GrabbableObject>();
-            objet.scrapValue = valeur;
+            copie.GetComponent<GrabbableObject>().scrapValue = valeur;
             NetworkObject reseau = copie.GetComponent<NetworkObject>();
             reseau.Spawn();
             objets.Add(reseau);

@@ -13,7 +13,7 @@ namespace UnityEngine
         internal readonly List<Component> composants = new List<Component>();
         internal readonly Transform t;
         // Scène de l'objet racine ; null pour un prefab (asset hors scène).
-        internal Moteur.Scene2 sceneRacine;
+        internal Moteur.DonneesScene sceneRacine;
         private bool actif = true;
 
         public int layer { get; set; }
@@ -22,7 +22,7 @@ namespace UnityEngine
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Moteur.SceneActive) { }
 
-        internal GameObject(string name, Moteur.Scene2 scene)
+        internal GameObject(string name, Moteur.DonneesScene scene)
         {
             this.name = name;
             sceneRacine = scene;

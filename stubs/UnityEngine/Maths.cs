@@ -278,11 +278,11 @@ namespace UnityEngine
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float MoveTowards(float a, float b, float pas) =>
             Math.Abs(b - a) <= pas ? b : a + Math.Sign(b - a) * pas;
-        public static float SmoothStep(float de, float a, float t)
+        public static float SmoothStep(float de, float vers, float t)
         {
             t = Clamp01(t);
             t = -2f * t * t * t + 3f * t * t;
-            return a * t + de * (1f - t);
+            return vers * t + de * (1f - t);
         }
         public static float Repeat(float t, float longueur) => Clamp(t - Floor(t / longueur) * longueur, 0f, longueur);
         public static bool Approximately(float a, float b) =>

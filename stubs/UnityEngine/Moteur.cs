@@ -48,15 +48,15 @@ namespace UnityEngine
     public static class Moteur
     {
         // Une scène du stand-in (Scene n'en est que la poignée).
-        internal sealed class Scene2
+        internal sealed class DonneesScene
         {
             internal string nom;
             internal int poignee;
             internal bool chargee = true;
         }
 
-        private static readonly List<Scene2> scenes = new List<Scene2>();
-        internal static Scene2 SceneActive;
+        private static readonly List<DonneesScene> scenes = new List<DonneesScene>();
+        internal static DonneesScene SceneActive;
         private static readonly List<GameObject> objets = new List<GameObject>();
         private static readonly List<Coroutine> coroutines = new List<Coroutine>();
         private static readonly List<Object> aDetruire = new List<Object>();
@@ -66,33 +66,33 @@ namespace UnityEngine
 
         static Moteur() { SceneActive = CreerScene("SampleScene"); }
 
-        internal static Scene2 CreerScene(string nom)
+        internal static DonneesScene CreerScene(string nom)
         {
-            var s = new Scene2 { nom = nom, poignee = scenes.Count + 1 };
+            var s = new DonneesScene { nom = nom, poignee = scenes.Count + 1 };
             scenes.Add(s);
             return s;
         }
 
-        internal static Scene2 SceneNommee(string nom) => scenes.FirstOrDefault(s => s.nom == nom && s.chargee);
-        internal static Scene2 SceneParPoignee(int poignee) => scenes.FirstOrDefault(s => s.poignee == poignee);
+        internal static DonneesScene SceneNommee(string nom) => scenes.FirstOrDefault(s => s.nom == nom && s.chargee);
+        internal static DonneesScene SceneParPoignee(int poignee) => scenes.FirstOrDefault(s => s.poignee == poignee);
 
         internal static Scene SceneDe(GameObject go)
         {
-            Scene2 s = go.transform.root.gameObject.sceneRacine;
+            DonneesScene s = go.transform.root.gameObject.sceneRacine;
             return s != null ? new Scene(s.poignee) : default;
         }
 
         internal static bool EnScene(GameObject go)
         {
-            Scene2 s = go.transform.root.gameObject.sceneRacine;
+            DonneesScene s = go.transform.root.gameObject.sceneRacine;
             return s != null && s.chargee;
         }
 
-        internal static IEnumerable<GameObject> Racines(Scene2 s) =>
+        internal static IEnumerable<GameObject> Racines(DonneesScene s) =>
             objets.Where(o => !o.detruit && o.transform.parent == null && o.sceneRacine == s);
 
         /// <summary>Un objet hors de toute scène : un prefab, copié ensuite par Instantiate.</summary>
-        public static GameObject Prefab(string nom) => new GameObject(nom, (Scene2)null);
+        public static GameObject Prefab(string nom) => new GameObject(nom, null);
 
         /// <summary>
         /// Comme un nouveau chargement du jeu : tous les objets des scènes sont détruits (OnDestroy
@@ -102,7 +102,7 @@ namespace UnityEngine
         {
             foreach (GameObject go in objets.ToList())
                 if (!go.detruit && go.transform.parent == null && go.sceneRacine != null) Detruire(go);
-            foreach (Scene2 s in scenes) s.chargee = false;
+            foreach (DonneesScene s in scenes) s.chargee = false;
             coroutines.Clear();
             aDetruire.Clear();
             Exceptions.Clear();
@@ -338,7 +338,7 @@ namespace UnityEngine
         internal static GameObject CopierHierarchie(GameObject source, Transform parent, Vector3 position, Quaternion rotation)
         {
             var table = new Dictionary<Object, Object>();
-            Scene2 scene = parent != null ? parent.root.gameObject.sceneRacine : SceneActive;
+            DonneesScene scene = parent != null ? parent.root.gameObject.sceneRacine : SceneActive;
             GameObject racine = Construire(source, table);
             racine.name = source.name + "(Clone)";
             racine.sceneRacine = scene;
@@ -353,7 +353,7 @@ namespace UnityEngine
 
         private static GameObject Construire(GameObject source, Dictionary<Object, Object> table)
         {
-            var go = new GameObject(source.name, (Scene2)null) { layer = source.layer, tag = source.tag };
+            var go = new GameObject(source.name, null) { layer = source.layer, tag = source.tag };
             if (!source.activeSelf) go.SetActive(false);
             table[source] = go;
             table[source.transform] = go.transform;
@@ -370,8 +370,7 @@ namespace UnityEngine
             }
             foreach (Transform enfant in source.transform.enfants)
             {
-                GameObject e = Construire(enfant.gameObject, table);
-                e.transform.Rattacher(go.transform);
+                Construire(enfant.gameObject, table).transform.Rattacher(go.transform);
             }
             return go;
         }
@@ -429,7 +428,7 @@ namespace UnityEngine.SceneManagement
     {
         private readonly int poignee;
         internal Scene(int poignee) { this.poignee = poignee; }
-        private Moteur.Scene2 Interne => Moteur.SceneParPoignee(poignee);
+        private Moteur.DonneesScene Interne => Moteur.SceneParPoignee(poignee);
         public int handle => poignee;
         public string name => Interne?.nom;
         public bool isLoaded => Interne != null && Interne.chargee;

@@ -418,14 +418,14 @@ namespace UnityEngine
         // cylindre 1×2×1, quad 1×1 à plat dans le plan XY.
         private static Mesh MaillagePrimitif(PrimitiveType type)
         {
-            List<Vector3> v = new List<Vector3>();
-            List<int> t = new List<int>();
+            List<Vector3> sommets = new List<Vector3>();
+            List<int> triangles = new List<int>();
             switch (type)
             {
                 case PrimitiveType.Cube:
                     for (int i = 0; i < 8; i++)
-                        v.Add(new Vector3((i & 1) == 0 ? -0.5f : 0.5f, (i & 2) == 0 ? -0.5f : 0.5f, (i & 4) == 0 ? -0.5f : 0.5f));
-                    t.AddRange(new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4,
+                        sommets.Add(new Vector3((i & 1) == 0 ? -0.5f : 0.5f, (i & 2) == 0 ? -0.5f : 0.5f, (i & 4) == 0 ? -0.5f : 0.5f));
+                    triangles.AddRange(new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4,
                         2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 });
                     break;
                 case PrimitiveType.Sphere:
@@ -436,14 +436,14 @@ namespace UnityEngine
                         for (int s = 0; s <= secteurs; s++)
                         {
                             float lon = 2f * Mathf.PI * s / secteurs;
-                            v.Add(new Vector3(Mathf.Sin(lat) * Mathf.Cos(lon), Mathf.Cos(lat), Mathf.Sin(lat) * Mathf.Sin(lon)) * 0.5f);
+                            sommets.Add(new Vector3(Mathf.Sin(lat) * Mathf.Cos(lon), Mathf.Cos(lat), Mathf.Sin(lat) * Mathf.Sin(lon)) * 0.5f);
                         }
                     }
                     for (int a = 0; a < anneaux; a++)
                         for (int s = 0; s < secteurs; s++)
                         {
                             int i0 = a * (secteurs + 1) + s, i1 = i0 + secteurs + 1;
-                            t.AddRange(new[] { i0, i0 + 1, i1, i0 + 1, i1 + 1, i1 });
+                            triangles.AddRange(new[] { i0, i0 + 1, i1, i0 + 1, i1 + 1, i1 });
                         }
                     break;
                 case PrimitiveType.Cylinder:
@@ -452,26 +452,26 @@ namespace UnityEngine
                     {
                         float a = 2f * Mathf.PI * s / cotes;
                         float x = Mathf.Cos(a) * 0.5f, z = Mathf.Sin(a) * 0.5f;
-                        v.Add(new Vector3(x, -1f, z));
-                        v.Add(new Vector3(x, 1f, z));
+                        sommets.Add(new Vector3(x, -1f, z));
+                        sommets.Add(new Vector3(x, 1f, z));
                     }
-                    v.Add(new Vector3(0f, -1f, 0f));
-                    v.Add(new Vector3(0f, 1f, 0f));
+                    sommets.Add(new Vector3(0f, -1f, 0f));
+                    sommets.Add(new Vector3(0f, 1f, 0f));
                     for (int s = 0; s < cotes; s++)
                     {
                         int b0 = 2 * s, h0 = b0 + 1, b1 = 2 * ((s + 1) % cotes), h1 = b1 + 1;
-                        t.AddRange(new[] { b0, h0, b1, b1, h0, h1, 2 * cotes, b0, b1, 2 * cotes + 1, h1, h0 });
+                        triangles.AddRange(new[] { b0, h0, b1, b1, h0, h1, 2 * cotes, b0, b1, 2 * cotes + 1, h1, h0 });
                     }
                     break;
                 case PrimitiveType.Quad:
-                    v.AddRange(new[] { new Vector3(-0.5f, -0.5f, 0f), new Vector3(0.5f, -0.5f, 0f),
+                    sommets.AddRange(new[] { new Vector3(-0.5f, -0.5f, 0f), new Vector3(0.5f, -0.5f, 0f),
                         new Vector3(-0.5f, 0.5f, 0f), new Vector3(0.5f, 0.5f, 0f) });
-                    t.AddRange(new[] { 0, 3, 1, 3, 0, 2 });
+                    triangles.AddRange(new[] { 0, 3, 1, 3, 0, 2 });
                     break;
             }
             Mesh mesh = new Mesh { name = type.ToString() };
-            mesh.SetVertices(v);
-            mesh.SetTriangles(t, 0);
+            mesh.SetVertices(sommets);
+            mesh.SetTriangles(triangles, 0);
             mesh.RecalculateBounds();
             return mesh;
         }
